@@ -863,7 +863,7 @@ public partial class UserManagement
     {
         TimeSpan RunTime = EndTime.Subtract(StartTime);
 
-        return $"{Convert.ToInt32(RunTime.TotalHours):00}:{Convert.ToInt32(RunTime.TotalMinutes) % 60:00}:{Convert.ToInt32(RunTime.TotalSeconds) % 60:00}";
+        return $"{(int)RunTime.TotalHours:00}:{(int)RunTime.TotalMinutes % 60:00}:{(int)RunTime.TotalSeconds % 60:00}";
     }
 
     /// <summary>

@@ -46,7 +46,7 @@ namespace UserManagement
                 {
                     // The inner message is added only when it is present and differs from the
                     // outer one, so the same text is not logged twice.
-                    Write2LogFile("(" + GetActualAsyncMethodName() + ") Error", ex.Message + (ex.InnerException == null ? "" : (ex.InnerException.Message != ex.Message ? "\r\nInnerException = " + ex.InnerException.Message : "")));
+                    Write2LogFile("(" + GetActualAsyncMethodName() + ") Error", ex.Message + (ex.InnerException == null ? "" : (ex.InnerException.Message != ex.Message ? "\r\nInnerException = " + ex.InnerException.Message : "")), false);
                 }
                 else
                 {

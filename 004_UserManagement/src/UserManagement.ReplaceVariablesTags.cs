@@ -8,6 +8,7 @@ using System.DirectoryServices;
 using System.Data.SqlTypes;
 using UMS;
 using UMS.Common;
+using SortOrder = UMS.Common.SortOrder;
 using System.Drawing.Imaging;
 using System.Threading.Tasks;
 
@@ -442,7 +443,7 @@ Order By Students.StudieNr
                     for (int InnerCounter = Counter; InnerCounter < TempDataset.Tables[0].Rows.Count; InnerCounter++)
                     {
                         DataRow Row = TempDataset.Tables[0].Rows[InnerCounter];
-                        DirectoryEntry User = null;
+                        SearchResult User = null;
 
                         string getString(string FieldName, bool Replace)
                         {
