@@ -191,11 +191,10 @@ namespace UserManagement
                     if (UserInfoObject.WorkMail != null) { Query.AppendLine("WorkMail = @WorkMail,"); }
                     if (UserInfoObject.OtherInfo != null) { Query.AppendLine("OtherInfo = @OtherInfo,"); }
 
-                    // Each AppendLine ends with a comma and a CRLF, so the character three from
-                    // the end is the last comma. Removing it gives valid SQL. For example,
-                    // "WorkMail = @WorkMail,\r\n" becomes "WorkMail = @WorkMail\r\n". This holds
-                    // only while every appended line ends in exactly ",\r\n".
-                    Query.Remove(Query.Length - 3, 1);
+                    // Each AppendLine ends with a comma and Environment.NewLine, so the character
+                    // just before the line end is the last comma. Removing it gives valid SQL. For
+                    // example, "WorkMail = @WorkMail,\r\n" becomes "WorkMail = @WorkMail\r\n".
+                    Query.Remove(Query.Length - Environment.NewLine.Length - 1, 1);
                     // The upsert relies on @@ROWCOUNT from the UPDATE just before it, so nothing
                     // may be placed between the two statements.
                     Query.AppendLine("\r\nWhere UserName = @UserName\r\n" +
@@ -214,7 +213,7 @@ namespace UserManagement
 
                     // The same trailing-comma trim as above, applied to the INSERT column list.
                     // The value list below must name the same columns in the same order.
-                    Query.Remove(Query.Length - 3, 1);
+                    Query.Remove(Query.Length - Environment.NewLine.Length - 1, 1);
                     Query.AppendLine(")");
 
                     Query.AppendLine("VALUES");
@@ -228,7 +227,7 @@ namespace UserManagement
                     if (UserInfoObject.WorkMail != null) { Query.AppendLine("@WorkMail,"); }
                     if (UserInfoObject.OtherInfo != null) { Query.AppendLine("@OtherInfo,"); }
 
-                    Query.Remove(Query.Length - 3, 1);
+                    Query.Remove(Query.Length - Environment.NewLine.Length - 1, 1);
                     Query.AppendLine(")");
                 }
             }

@@ -120,7 +120,9 @@ namespace UserManagement
             // ------ Nested method
             async Task ProcessOnePasswordTask(DataRow rowUsers)
             {
-                var returnedstring = await CreatePassword(TempDatasetTemplates.Tables[0].Rows[0], rowUsers.Table, ResetPassword, LocalSQLDBConnection2);
+                var userTable = rowUsers.Table.Clone();
+                userTable.ImportRow(rowUsers);
+                var returnedstring = await CreatePassword(TempDatasetTemplates.Tables[0].AsEnumerable().First(x => x["Template"].ToString().Equals(rowUsers["PrimaryTemplate"].ToString(), StringComparison.OrdinalIgnoreCase)), userTable, ResetPassword, LocalSQLDBConnection2);
                 Passwords.Add(new KeyValuePair<string, string>(rowUsers["Username"].ToString(), returnedstring));
             }
 
@@ -592,6 +594,7 @@ namespace UserManagement
                 if (myReader.HasRows)
                 {
                     myReader.Read();
+                    MailAccounts ??= await GetMailAccounts();
                     MailAccount CurrentMailAccount = MailAccounts.First(x => x.ID == (int)myReader["ID"]);
 
                     await SendMailAsync(CurrentMailAccount.MailAccountFrom, CurrentMailAccount.MailAccountTo, MailSubject, MailBody, CurrentMailAccount.MailServer, CurrentMailAccount.MailServerUserName, CurrentMailAccount.MailServerPassword, CurrentMailAccount.PortNumber, CurrentMailAccount.UseSSL, false);
@@ -631,6 +634,7 @@ namespace UserManagement
                 if (myReader.HasRows)
                 {
                     myReader.Read();
+                    MailAccounts ??= await GetMailAccounts();
                     MailAccount CurrentMailAccount = MailAccounts.First(x => x.ID == (int)myReader["ID"]);
 
                     await SendMailAsync(CurrentMailAccount.MailAccountFrom, CurrentMailAccount.MailAccountTo, MailSubject, MailBody, CurrentMailAccount.MailServer, CurrentMailAccount.MailServerUserName, CurrentMailAccount.MailServerPassword, CurrentMailAccount.PortNumber, CurrentMailAccount.UseSSL, false);
