@@ -62,6 +62,8 @@ namespace UMS
             if (info != null)
             {
                 Dictionary<string, object> dictionary = (Dictionary<string, object>)info.GetValue("dict", typeof(Dictionary<string, object>));
+                // The dictionary fills itself only once the whole graph is read, so it is completed here.
+                dictionary.OnDeserialization(null);
 
                 // The code travels as its enum name and is parsed back, so renaming a member
                 // breaks reading older data.
