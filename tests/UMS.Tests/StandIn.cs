@@ -7,7 +7,7 @@ using System.Reflection;
 namespace UMS.Tests
 {
     /// <summary>
-    /// Starts one stand-in program of stubs/ on 127.0.0.1 with `dotnet run` and stops it on Dispose.
+    /// Starts one stand-in program of stubs/ on 127.0.0.1 with `dotnet run`, in its own process group, and stops it on Dispose.
     /// </summary>
     public sealed class StandIn : IDisposable
     {
@@ -17,7 +17,7 @@ namespace UMS.Tests
 
         public StandIn(string name, params string[] args)
         {
-            var start = new ProcessStartInfo("dotnet", $"run -c Release --project \"{Path.Combine(RepoRoot, "stubs", name)}\" -- 0 " + string.Join(" ", args.Select(x => "\"" + x + "\"")))
+            var start = new ProcessStartInfo("setsid", $"dotnet run -c Release --project \"{Path.Combine(RepoRoot, "stubs", name)}\" -- 0 " + string.Join(" ", args.Select(x => "\"" + x + "\"")))
             { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
             process = Process.Start(start);
             process.ErrorDataReceived += (s, e) => { };
@@ -31,7 +31,8 @@ namespace UMS.Tests
 
         public void Dispose()
         {
-            try { process.Kill(); } catch (InvalidOperationException) { }
+            // `dotnet run` starts the stand-in as its child, so the whole process group is ended.
+            Process.Start("kill", "-- -" + process.Id).WaitForExit();
             process.Dispose();
         }
     }
