@@ -83,7 +83,7 @@ sealed class Session : ISession
         lock (this)
         {
             this.emit = emit;
-            Guard(() => Call(name, parameters.Select(p => (Key(p.Key), Fn.Native(p.Value))).ToList()));
+            Guard(() => Call(name, (parameters ?? new Dictionary<string, object>()).Select(p => (Key(p.Key), Fn.Native(p.Value))).ToList()));
         }
     }
 

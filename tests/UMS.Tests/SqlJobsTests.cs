@@ -287,7 +287,7 @@ namespace UMS.Tests.Sql
         public async Task GetAdminSystems_ListsTheUsersSystems()
         {
             var p = Person();
-            Assert.Equal(new[] { (AdminSystems)2, (AdminSystems)5 }, (await um.GetAdminSystems(p.User)).OrderBy(x => x));
+            Assert.Equal(new[] { 2, 5 }, (await um.GetAdminSystems(p.User)).Select(x => (int)x).OrderBy(x => x));
         }
 
         [Fact]
@@ -362,6 +362,7 @@ namespace UMS.Tests.Sql
             um.CloseLogFile();
             Assert.Equal(2, Regex.Matches(File.ReadAllText(dir + "UMS.Tests.Log"), "Error\t\t\t").Count);
             Assert.Equal(port, UM.MailAccounts.Single(x => x.ID == mail).PortNumber);
+            UM.MailAccounts = null;
             Directory.Delete(dir, true);
         }
     }
