@@ -113,7 +113,7 @@ class Ldap(List<Entry> db)
         var nc = db.FirstOrDefault(e => Has(e, "nETBIOSName", domain) || Has(e, "dnsRoot", domain))?.A["nCName"][0];
         bound = nc != null && db.Any(e => Under(e.Dn, nc, 2) && Has(e, "sAMAccountName", name[(k + 1)..])
             && e.A.TryGetValue("userPassword", out var p) && p.Contains(password));
-        return Result(id, 0x61, bound ? 0 : 49, bound ? "" : "80090308: LdapErr: DSID-0C09044E, comment: AcceptSecurityContext error, data 52e");
+        return Result(id, 0x61, bound ? 0 : 49, bound ? "" : "Invalid credentials");
     }
 
     void Search(Stream s, int id, Ber op)
@@ -123,8 +123,8 @@ class Ldap(List<Entry> db)
         var attrs = op.Kids[7].Kids.Select(a => a.Str).ToList();
         IEnumerable<Entry> hits;
         if (b == "" && scope == 0) hits = [RootDse()];
-        else if (!bound) { s.Write(Result(id, 0x65, 1, "000004DC: LdapErr: DSID-0C090A5C, comment: In order to perform this operation a successful bind must be completed on the connection.")); return; }
-        else if (b != "" && !db.Any(e => Under(e.Dn, b, 0))) { s.Write(Result(id, 0x65, 32, "0000208D: NameErr: DSID-03100288, problem 2001 (NO_OBJECT)")); return; }
+        else if (!bound) { s.Write(Result(id, 0x65, 1, "A successful bind must be completed on the connection.")); return; }
+        else if (b != "" && !db.Any(e => Under(e.Dn, b, 0))) { s.Write(Result(id, 0x65, 32, "No such object")); return; }
         else hits = db.Where(e => Under(e.Dn, b, scope));
         foreach (var e in hits.Where(e => Match(e, op.Kids[6])))
         {
@@ -141,11 +141,11 @@ class Ldap(List<Entry> db)
         r.A["supportedLDAPVersion"] = ["3"];
         r.A["defaultNamingContext"] = r.A["rootDomainNamingContext"] = [db[0].Dn];
         r.A["namingContexts"] = [db[0].Dn];
-        var config = db.FirstOrDefault(e => N(e.Dn).StartsWith("cn=configuration,"));
+        var config = db.Select(e => Regex.Match(e.Dn, "CN=Configuration,.*", RegexOptions.IgnoreCase)).FirstOrDefault(m => m.Success)?.Value;
         if (config != null)
         {
-            r.A["configurationNamingContext"] = [config.Dn];
-            r.A["namingContexts"].Add(config.Dn);
+            r.A["configurationNamingContext"] = [config];
+            r.A["namingContexts"].Add(config);
         }
         return r;
     }

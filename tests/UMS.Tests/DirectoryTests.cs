@@ -37,12 +37,12 @@ nCName: DC=school,DC=local
 dnsRoot: 127.0.0.1
 nETBIOSName: SCHOOL
 ";
+        readonly string ldif = Path.GetTempFileName();
         readonly StandIn server;
         public readonly string Domain;
 
         public LdapFixture()
         {
-            var ldif = Path.GetTempFileName();
             File.WriteAllText(ldif, Ldif);
             server = new StandIn("Ldap", ldif);
             Domain = "127.0.0.1:" + server.Port;
@@ -55,7 +55,7 @@ nETBIOSName: SCHOOL
             return um ?? new UserManagement.UserManagement();
         }
 
-        public void Dispose() => server.Dispose();
+        public void Dispose() { server.Dispose(); File.Delete(ldif); }
     }
 
     [Collection("SqlServer")]
@@ -72,7 +72,9 @@ nETBIOSName: SCHOOL
 Insert Into ConfigurationTable (Template, FQDNAddUser) Values ('Directory', '{ldap.Domain}')
 Declare @n int = SCOPE_IDENTITY()
 Insert Into Students (StudieNr, TemplateNumber, PrimaryTemplateNumber, UserTypes_ID, Action, Fornavne, Efternavn, FullName, NeverReceiveSMS) Values ('jhan', @n, @n, 0, 'Add', 'Jens', 'Hansen', 'Jens Hansen', 0)");
-            return ldap.Connect(um: db.NewUserManagement());
+            var um = db.NewUserManagement();
+            um.SQLDBConnection.Dispose();
+            return ldap.Connect(um: um);
         }
 
         [Fact]
