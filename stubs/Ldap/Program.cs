@@ -95,7 +95,7 @@ class Ldap(List<Entry> db)
             {
                 int id = m.Kids[0].Int;
                 var op = m.Kids[1];
-                if (op.Tag == 0x42) return; // unbind
+                if (op.Tag == 0x42) continue; // unbind: the client closes the connection
                 if (op.Tag == 0x60) s.Write(Bind(id, op.Kids[1].Str, op.Kids[2].Str));
                 if (op.Tag == 0x63) Search(s, id, op);
             }
