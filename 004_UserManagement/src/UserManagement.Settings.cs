@@ -43,11 +43,13 @@ namespace UserManagement
 
         private static string GetActualAsyncMethodName([CallerMemberName] string name = null) => name;
 
+        /// <summary>
+        /// The SQL Server column type of a .NET type; strings and other types become nvarchar(maxLength), -1 meaning max.
+        /// </summary>
         public string ConvertDotNetTypeToSQLType(Type type, bool notNull, int maxLength, string defaultValue)
         {
             type = Nullable.GetUnderlyingType(type) ?? type;
             string sqlType =
-                type == typeof(string) ? "nvarchar(" + (maxLength == -1 ? "max" : maxLength.ToString()) + ")" :
                 type == typeof(int) ? "int" :
                 type == typeof(long) ? "bigint" :
                 type == typeof(short) ? "smallint" :
