@@ -11,6 +11,8 @@ public sealed class Column
     public SqlType Type = SqlType.NVarChar;
     /// <summary>Characters for NVarChar, bytes for VarBinary; -1 means max.</summary>
     public int MaxLength = 4000;
+    /// <summary>Decimal precision and scale as declared; Scale -1 when undeclared (taken from the values).</summary>
+    public int Precision = 38, Scale = -1;
     public bool Nullable = true;
     public bool Identity;
 }

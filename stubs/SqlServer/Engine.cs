@@ -238,7 +238,7 @@ sealed class Session : ISession
 
     static Column ColOf(string name, Ty t) => new()
     {
-        Name = name, Type = t.T, Nullable = !t.NotNull, Identity = t.Ident,
+        Name = name, Type = t.T, Nullable = !t.NotNull, Identity = t.Ident, Precision = t.T == SqlType.Decimal && t.Len > 0 ? t.Len : 38, Scale = t.T == SqlType.Decimal && t.Len > 0 ? t.Scale : -1,
         MaxLength = t.T == SqlType.NVarChar ? t.Len == 0 ? 4000 : t.Len : t.T == SqlType.VarBinary ? t.Len == 0 ? 8000 : t.Len : 4000
     };
 

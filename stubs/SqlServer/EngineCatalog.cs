@@ -93,7 +93,7 @@ sealed class Catalog
         return double.TryParse(s, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out _) ? $"(({s}))" : $"({s})";
     }
 
-    public static string Bare(string s) => s.Split('.').Last(x => x != "").Trim().Trim('[', ']', '"', '`');
+    public static string Bare(string s) => (s.Split('.').LastOrDefault(x => x != "") ?? "").Trim().Trim('[', ']', '"', '`');
 
     Obj Find(object id) => id == null ? null : Objs.FirstOrDefault(o => o.Id == Fn.Long(id));
     public object ObjectId(string name, string type)

@@ -14,14 +14,14 @@ sealed class Tok
 /// <summary>A SQL Server type as declared or inferred; Len is chars/bytes, -1 for max, 0 unknown.</summary>
 sealed class Ty
 {
-    public SqlType T; public int Len; public string Name; public bool Ident, NotNull; public string Dflt;
+    public SqlType T; public int Len, Scale; public string Name; public bool Ident, NotNull; public string Dflt;
     public static readonly Ty Int = Parse("int"), Bit = Parse("bit"), Dec = Parse("decimal"), Flt = Parse("float"), Dtm = Parse("datetime"), Str = Parse("nvarchar");
 
     public static Ty Parse(string s)
     {
-        var m = Regex.Match(s ?? "", @"^\s*(\w+)\s*(?:\(\s*(-?\w+)\s*(?:,\s*\d+\s*)?\))?");
+        var m = Regex.Match(s ?? "", @"^\s*(\w+)\s*(?:\(\s*(-?\w+)\s*(?:,\s*(\d+)\s*)?\))?");
         string n = m.Groups[1].Value.ToLowerInvariant(), l = m.Groups[2].Value;
-        var t = new Ty { Name = n == "integer" ? "int" : n, Len = l == "" ? 0 : l.Equals("max", StringComparison.OrdinalIgnoreCase) ? -1 : int.Parse(l) };
+        var t = new Ty { Name = n == "integer" ? "int" : n, Len = l == "" ? 0 : l.Equals("max", StringComparison.OrdinalIgnoreCase) ? -1 : int.Parse(l), Scale = m.Groups[3].Success ? int.Parse(m.Groups[3].Value) : 0 };
         t.T = t.Name switch
         {
             "int" => SqlType.Int, "bigint" => SqlType.BigInt, "smallint" => SqlType.SmallInt, "tinyint" => SqlType.TinyInt, "bit" => SqlType.Bit,
@@ -566,7 +566,7 @@ sealed class Tr
         after.Insert(0, $"CREATE TABLE {tsql} ({string.Join(", ", defs)})");
         return (tname, after, cons);
     }
-    static string TypeText(Ty t) => t.Name == "sysname" ? "nvarchar(128)" : t.Name + (t.Len == 0 || t.Len == -1 && t.Name is "text" or "ntext" or "image" or "xml" ? "" : $"({t.Len})");
+    static string TypeText(Ty t) => t.Name == "sysname" ? "nvarchar(128)" : t.Name + (t.Len == 0 || t.Len == -1 && t.Name is "text" or "ntext" or "image" or "xml" ? "" : $"({t.Len}{(t.Scale > 0 ? "," + t.Scale : "")})");
     public static string Unq(string q) => q.Replace("``", "\u0001").Replace("`", "").Replace("\u0001", "`");
 
     /// <summary>A constraint body; col is the column of a column-level constraint. Returns type (PK, UQ, F, C), columns and referenced table/columns.</summary>

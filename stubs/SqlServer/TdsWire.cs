@@ -151,7 +151,7 @@ sealed class TdsWriter
             int len = c.MaxLength, scale = 0;
             if (c.Type == SqlType.NVarChar && (len <= 0 || len > 4000 || vals.Any(v => Text(v).Length > len))) len = -1;
             if (c.Type == SqlType.VarBinary && (len <= 0 || len > 8000 || vals.Any(v => Bin(v).Length > len))) len = -1;
-            if (c.Type == SqlType.Decimal) scale = vals.Select(v => (int)Convert.ToDecimal(v).Scale).DefaultIfEmpty(0).Max();
+            if (c.Type == SqlType.Decimal) scale = c.Scale >= 0 ? c.Scale : vals.Select(v => (int)Convert.ToDecimal(v).Scale).DefaultIfEmpty(0).Max();
             // like SQL Server, NOT NULL int/bit/float/datetime columns use the fixed-length types (SqlClient relies on it)
             bool nullable = c.Nullable || vals.Count() < rows.Count;
             bool fix = !nullable && c.Type is SqlType.Int or SqlType.BigInt or SqlType.SmallInt or SqlType.TinyInt or SqlType.Bit or SqlType.Float or SqlType.DateTime;
@@ -166,7 +166,7 @@ sealed class TdsWriter
                     break;
                 case SqlType.Bit: if (fix) U8(0x32); else { U8(0x68); U8(1); } break;
                 case SqlType.Float: if (fix) U8(0x3E); else { U8(0x6D); U8(8); } break;
-                case SqlType.Decimal: U8(0x6A); U8(17); U8(38); U8(scale); break;
+                case SqlType.Decimal: U8(0x6A); U8(17); U8(c.Precision); U8(scale); break;
                 case SqlType.DateTime: if (fix) U8(0x3D); else { U8(0x6F); U8(8); } break;
                 case SqlType.Date: U8(0x28); break;
                 case SqlType.DateTime2: U8(0x2A); U8(7); break;

@@ -51,6 +51,7 @@ namespace UMS.Tests.Catalog
         {
             Assert.True(um.DoesStoredProcedureExist("SPSavePasswordChange"));
             Assert.False(await um.DoesStoredProcedureExistAsync("SPNoProcedure"));
+            Assert.False(await um.DoesStoredProcedureExistAsync(""));
         }
 
         [Fact]
@@ -68,6 +69,7 @@ namespace UMS.Tests.Catalog
             db.Execute("Create View CatViewProbe As Select A From CatViewBase");
             Assert.True(um.DoesViewExist("CatViewProbe"));
             Assert.False(await um.DoesViewExistAsync("CatViewBase"));
+            Assert.False(await um.DoesViewExistAsync(""));
         }
 
         [Fact]
@@ -76,6 +78,7 @@ namespace UMS.Tests.Catalog
             db.Execute("Create Table CatUniqueProbe (ID int Constraint PK_CatUniqueProbe Primary Key, Code nvarchar(10) Constraint UQ_CatUniqueProbe Unique)");
             Assert.True(um.DoesUniqueConstraintExist("UQ_CatUniqueProbe"));
             Assert.False(await um.DoesUniqueConstraintExistAsync("PK_CatUniqueProbe"));
+            Assert.False(await um.DoesUniqueConstraintExistAsync(""));
         }
 
         [Fact]
@@ -85,6 +88,7 @@ namespace UMS.Tests.Catalog
             db.Execute("Create Trigger TR_CatTriggerProbe On CatTriggerProbe After Insert As Update CatTriggerProbe Set B = A");
             Assert.True(um.DoesTriggerExist("TR_CatTriggerProbe"));
             Assert.False(await um.DoesTriggerExistAsync("CatTriggerProbe"));
+            Assert.False(um.DoesTriggerExist(""));
         }
 
         [Fact]
@@ -94,6 +98,7 @@ namespace UMS.Tests.Catalog
             db.Execute("Create Function dbo.CatScalarFunction (@N int) Returns int As Begin Return @N End");
             Assert.True(um.DoesUserDefinedFunctionExist("CatTableFunction"));
             Assert.False(await um.DoesUserDefinedFunctionExistAsync("CatScalarFunction"));
+            Assert.False(await um.DoesUserDefinedFunctionExistAsync(""));
         }
 
         [Fact]

@@ -247,6 +247,12 @@ namespace UMS.Tests.Sql
             table.Columns.Add("Nope");
             table.Rows.Add(New("bulk"), "3", "x");
             Assert.Equal("Column not found = Nope", (await Assert.ThrowsAsync<Exception>(() => um.PerformSQLAsync(table, "Passwords"))).Message);
+            new SqlCommand("Create Table BulkAmounts (Amount decimal(18, 2))", um.SQLDBConnection).ExecuteNonQuery();
+            var amounts = new DataTable();
+            amounts.Columns.Add("Amount", typeof(decimal));
+            amounts.Rows.Add(1.75m);
+            um.PerformSQL(amounts, "BulkAmounts", null);
+            Assert.Equal(1.75m, (decimal)new SqlCommand("Select Amount From BulkAmounts", um.SQLDBConnection).ExecuteScalar());
         }
 
         /// <summary>A user with two rows on one template; returns the user name and the 8-digit mobile number.</summary>
