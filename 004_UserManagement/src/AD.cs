@@ -39,7 +39,7 @@ namespace Utilities
         public string GetPrimaryMailAdressNew(string userName, DirectoryEntry entry)
         {
             var user = GetUserInfoNew(userName, entry) ?? throw new UMS.UMSException(UMS.UMSExceptionCode.UserNotFound);
-            return user.Properties["mail"].Count > 0 ? user.Properties["mail"][0].ToString() : "";
+            return user.Properties["mail"]?.Count > 0 ? user.Properties["mail"][0].ToString() : "";
         }
 
         /// <summary>

@@ -698,7 +698,7 @@ Order By Students.StudieNr
                             else
                             {
                                 Email = "";
-                                if (User.Properties["mail"].Count > 0)
+                                if (User.Properties["mail"]?.Count > 0)
                                 {
                                     Email = User.Properties["mail"][0].ToString();
                                 }
@@ -716,7 +716,7 @@ Order By Students.StudieNr
                             else
                             {
                                 Office = "";
-                                if (User.Properties["physicalDeliveryOfficeName"].Count > 0)
+                                if (User.Properties["physicalDeliveryOfficeName"]?.Count > 0)
                                 {
                                     Office = User.Properties["physicalDeliveryOfficeName"][0].ToString();
                                 }
@@ -733,7 +733,7 @@ Order By Students.StudieNr
                             else
                             {
                                 Description = "";
-                                if (User.Properties["Description"].Count > 0)
+                                if (User.Properties["Description"]?.Count > 0)
                                 {
                                     Description = User.Properties["Description"][0].ToString();
                                 }

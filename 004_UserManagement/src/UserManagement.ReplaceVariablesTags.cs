@@ -471,7 +471,7 @@ Order By Students.StudieNr
                             string Value;
                             if (User != null)
                             {
-                                if (User.Properties[PropertyName].Count > 0)
+                                if (User.Properties[PropertyName]?.Count > 0)
                                 {
                                     Value = User.Properties[PropertyName][0].ToString().Replace("<", "&lt;").Replace(">", "&gt;");
                                 }
@@ -889,7 +889,7 @@ Order By Students.StudieNr
                                     {
                                         string S3;
 
-                                        if (User.Properties["userPrincipalName"].Count > 0)
+                                        if (User.Properties["userPrincipalName"]?.Count > 0)
                                         {
                                             S3 = User.Properties["userPrincipalName"][0].ToString().Replace("<", "&lt;").Replace(">", "&gt;");
                                             UPN = S3;

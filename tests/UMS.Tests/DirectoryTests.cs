@@ -31,6 +31,10 @@ homeDrive: H:
 homeDirectory: \\fs\home\jhan
 profilePath: \\fs\profiles\jhan
 
+dn: CN=Karen Persen,CN=Users,DC=school,DC=local
+sAMAccountName: kper
+userPrincipalName: kper@school.local
+
 dn: CN=SCHOOL,CN=Partitions,CN=Configuration,DC=school,DC=local
 objectClass: crossRef
 nCName: DC=school,DC=local
@@ -65,13 +69,13 @@ nETBIOSName: SCHOOL
         readonly SqlServerFixture db;
         public DirectoryTests(LdapFixture ldap, SqlServerFixture db) { this.ldap = ldap; this.db = db; }
 
-        /// <summary>The directory user jhan as a student of a template whose domain is the stand-in's.</summary>
+        /// <summary>The directory users jhan and kper (who has no mail, office or description) as students of a template whose domain is the stand-in's.</summary>
         UserManagement.UserManagement WithStudent()
         {
-            db.Execute($@"Delete From Students Where StudieNr = 'jhan'
+            db.Execute($@"Delete From Students Where StudieNr In ('jhan', 'kper')
 Insert Into ConfigurationTable (Template, FQDNAddUser) Values ('Directory', '{ldap.Domain}')
 Declare @n int = SCOPE_IDENTITY()
-Insert Into Students (StudieNr, TemplateNumber, PrimaryTemplateNumber, UserTypes_ID, Action, Fornavne, Efternavn, FullName, NeverReceiveSMS) Values ('jhan', @n, @n, 0, 'Add', 'Jens', 'Hansen', 'Jens Hansen', 0)");
+Insert Into Students (StudieNr, TemplateNumber, PrimaryTemplateNumber, UserTypes_ID, Action, Fornavne, Efternavn, FullName, NeverReceiveSMS) Values ('jhan', @n, @n, 0, 'Add', 'Jens', 'Hansen', 'Jens Hansen', 0), ('kper', @n, @n, 0, 'Add', 'Karen', 'Persen', 'Karen Persen', 0)");
             var um = db.NewUserManagement();
             um.SQLDBConnection.Dispose();
             return ldap.Connect(um: um);
@@ -86,6 +90,7 @@ Insert Into Students (StudieNr, TemplateNumber, PrimaryTemplateNumber, UserTypes
 
             Assert.Equal("jhan@school.local", um.GetEMailFromAD("jhan", ldap.Domain.ToUpper(), new Utilities.AD()));
             Assert.Equal("", um.GetEMailFromAD("jhan", "other.local", new Utilities.AD()));
+            Assert.Equal("", um.GetEMailFromAD("kper", ldap.Domain, new Utilities.AD()));
             Assert.Equal("", um.GetEMailFromAD("nobody", ldap.Domain, new Utilities.AD()));
             var entry = um.objEventLog.Entries.Cast<EventLogEntry>().Single();
             Assert.Equal(EventLogEntryType.Information, entry.EntryType);
@@ -122,8 +127,8 @@ Insert Into Students (StudieNr, TemplateNumber, PrimaryTemplateNumber, UserTypes
         {
             var um = WithStudent();
             um.MaxSMSLength = 160;
-            var sms = (await um.GenerateSMS(null, "<UPN>|<Email>|<Office>|<Description>|<NetBiosName>", new[] { "jhan" }, null, false)).Single();
-            Assert.Equal("jhan@school.local|jhan@school.local|Room 12|Teacher|SCHOOL", sms.Message);
+            var sms = await um.GenerateSMS(null, "<UPN>|<Email>|<Office>|<Description>|<NetBiosName>", new[] { "jhan", "kper" }, null, false);
+            Assert.Equal(new[] { "jhan@school.local|jhan@school.local|Room 12|Teacher|SCHOOL", "kper@school.local||||SCHOOL" }, sms.Select(x => x.Message));
         }
 
         [Fact]
@@ -132,6 +137,7 @@ Insert Into Students (StudieNr, TemplateNumber, PrimaryTemplateNumber, UserTypes
             var um = WithStudent();
             var html = await um.ReplaceVariablesTags("<HomeDriveLetter>|<HomeDrivePath>|<ProfilePath>|<Email>|<Office>|<Description>|<UPN>|<NetBiosName>", new[] { "jhan" }, null, null, false, false, false, false, null, SortOrder.Fullname, false, 0, new UserManagement.UserManagement.MergeLetterOptions());
             Assert.Contains(@"H:|\\fs\home\jhan|\\fs\profiles\jhan|jhan@school.local|Room 12|Teacher|jhan@school.local|SCHOOL", html);
+            Assert.Equal("|||kper@school.local", await um.ReplaceVariablesTags("<Email>|<Office>|<Description>|<UPN>", new[] { "kper" }, null, null, false, false, false, false, null, SortOrder.Fullname, false, 0, new UserManagement.UserManagement.MergeLetterOptions()));
         }
     }
 }
