@@ -641,7 +641,7 @@ Order By Students.StudieNr
                                 if (PictureInStr || PictureSmallInStr || PictureMediumInStr || PictureLargeInStr)
                                 {
 
-                                    string PrivateBinPathUnix = Options.PrivateBinPath + @"\..\Pictures\" + UserName;
+                                    string PrivateBinPathUnix = Options.PrivateBinPath + "/../Pictures/" + UserName;
                                     if (Options.BurnImageIntoHtml)
                                     {
                                         if (System.IO.File.Exists(PrivateBinPathUnix + ".jpg"))
@@ -1011,7 +1011,7 @@ Order By Students.StudieNr
 
 
 
-                    if (OldUsername != UserName)
+                    if (OldUsername != UserName && (TableInStr || ListInStr || HTMLCodeDummy != ""))
                     {
                         OldUsername = UserName;
 
@@ -1052,6 +1052,7 @@ Order By Students.StudieNr
                         else
                         {
                             HTMLCodeAll.Append(HTMLCodeDummy);
+                            HTMLCodeDummy = "";
                         }
                     }
 

@@ -335,6 +335,15 @@ namespace UMS.Tests.Sql
             Assert.Equal(new[] { "1", "0" }, await um.GetITRuleLanguages(id));
             Assert.Equal($"Hej Anna Ahl ({a}), kode Start1. Hej Bo Bak ({b}), kode Start1. ",
                 await um.GenerateWelcomeLetterV2(new[] { b, a }, id, null, false, false, false, false, true, (int)Languages.Danish, "", null, SortOrder.Fullname, new UM.MergeLetterOptions { IncludePageBreaks = false }));
+
+            string c = New("wc"), site = Path.Combine(Path.GetTempPath(), New("site"));
+            Student(c, t, new { FullName = "Carl Cox", UserTypes_ID = 0 });
+            Directory.CreateDirectory(Path.Combine(site, "bin"));
+            Directory.CreateDirectory(Path.Combine(site, "Pictures"));
+            File.WriteAllBytes(Path.Combine(site, "Pictures", a + ".jpg"), new byte[] { 1, 2, 3 });
+            int students = Insert("ActivitiesWebMergeLists", new { CanBeUsedOnUserType = 2, HTMLCode = "<p><Name> (<Username>)</p><img src=\"<Picture>\">" });
+            Assert.Equal($"<p>Anna Ahl ({a})</p><img src=\"data:image/png;base64, AQID\">",
+                await um.GenerateWelcomeLetterV2(new[] { c, a }, students, null, false, false, false, false, false, (int)Languages.English, "", null, SortOrder.Fullname, new UM.MergeLetterOptions { IncludePageBreaks = false, BurnImageIntoHtml = true, PrivateBinPath = Path.Combine(site, "bin") }));
         }
 
         [Fact]
