@@ -57,7 +57,7 @@ namespace UMS
         /// Reads the single "dict" entry written by GetObjectData; the ExceptionCode and Message
         /// keys must exist there or the lookup throws.
         /// </summary>
-        public UMSException(SerializationInfo info, StreamingContext context)
+        public UMSException(SerializationInfo info, StreamingContext context) : base(info, context)
         {
             if (info != null)
             {
@@ -68,7 +68,7 @@ namespace UMS
                 // The code travels as its enum name and is parsed back, so renaming a member
                 // breaks reading older data.
                 ExceptionCode = (UMSExceptionCode) Enum.Parse(typeof(UMSExceptionCode), dictionary["ExceptionCode"].ToString());
-                err_msg = dictionary["Message"].ToString();
+                err_msg = dictionary["Message"]?.ToString();
                 // This reads a top-level "InnerException" entry, which base.GetObjectData writes,
                 // not the copy inside the dictionary.
                 innerException = (Exception)info.GetValue("InnerException", typeof(Exception));

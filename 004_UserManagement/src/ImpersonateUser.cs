@@ -59,8 +59,8 @@ namespace UserManagement
                         // is built from it.
                         if (DuplicateToken(tokenHandle, securityImpersonate, ref dupeTokenHandle))
                         {
-                            var NewIdentity = new WindowsIdentity(dupeTokenHandle);
-                            impersonatedUser = NewIdentity.Impersonate();
+                            using (var NewIdentity = new WindowsIdentity(dupeTokenHandle))
+                                impersonatedUser = NewIdentity.Impersonate();
                         }
                         else
                         {

@@ -262,7 +262,7 @@ public partial class UserManagement
 
         drTables.Read();
 
-        DateTime Result = (DateTime)drTables["MaxLastModified"];
+        DateTime Result = drTables["MaxLastModified"] is DateTime MaxLastModified ? MaxLastModified : DateTime.MinValue;
 
         drTables.Close();
         return Result;
@@ -1009,6 +1009,10 @@ public partial class UserManagement
             var address = new System.Net.Mail.MailAddress(mailadress);
         }
         catch (FormatException)
+        {
+            return false;
+        }
+        catch (ArgumentException)
         {
             return false;
         }

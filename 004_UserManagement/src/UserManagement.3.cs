@@ -316,10 +316,9 @@ Where
         }
         public string ImageToBase64(string PicturePath)
         {
-            // Image.FromFile keeps the file locked until the image is disposed. Here the image is
-            // not disposed.
-            Image image = Image.FromFile(PicturePath);
-            return ImageToBase64(image, image.RawFormat);
+            // Image.FromFile keeps the file locked until the image is disposed.
+            using (Image image = Image.FromFile(PicturePath))
+                return ImageToBase64(image, image.RawFormat);
         }
 
         public Image Base64ToImage(string base64String)
@@ -347,8 +346,8 @@ Where
 
         public byte[] ImageToByteArray(string PicturePath)
         {
-            Image image = Image.FromFile(PicturePath);
-            return ImageToByteArray(image, image.RawFormat);
+            using (Image image = Image.FromFile(PicturePath))
+                return ImageToByteArray(image, image.RawFormat);
         }
 
         public void ResizeImageFromFileToFile(string fileName, string imgFileName, ImageFormat format, int width, int height)
@@ -360,8 +359,8 @@ Where
                 // The image is stretched to exactly width by height without keeping the aspect
                 // ratio. Passing the source PixelFormat keeps the output in the same pixel format
                 // as the input.
-                var newImage = new Bitmap(width, height, image.PixelFormat);
-                var g = Graphics.FromImage(newImage);
+                using var newImage = new Bitmap(width, height, image.PixelFormat);
+                using var g = Graphics.FromImage(newImage);
                 g.CompositingQuality = CompositingQuality.HighQuality;
                 g.SmoothingMode = SmoothingMode.HighQuality;
                 g.InterpolationMode = InterpolationMode.HighQualityBicubic;

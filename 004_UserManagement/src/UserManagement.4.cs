@@ -101,19 +101,24 @@ namespace UserManagement
             // Hver task i chunk
             var chunkedTasks = ChunkifyDataTable(TempDatasetUsers.Tables[0], 100);
 
-            foreach (var taskList in chunkedTasks)
+            try
             {
-                TaskList.Clear();
-                foreach (var item in taskList)
+                foreach (var taskList in chunkedTasks)
                 {
-                    TaskList.Add(ProcessOnePasswordTask(item));
+                    TaskList.Clear();
+                    foreach (var item in taskList)
+                    {
+                        TaskList.Add(ProcessOnePasswordTask(item));
+                    }
+
+                    await Task.WhenAll(TaskList);
                 }
-
-                await Task.WhenAll(TaskList);
             }
-
-            if (LocalSQLDBConnection == null)
-                LocalSQLDBConnection2.Close();
+            finally
+            {
+                if (LocalSQLDBConnection == null)
+                    LocalSQLDBConnection2.Close();
+            }
 
             return Passwords;
 
@@ -122,8 +127,10 @@ namespace UserManagement
             {
                 var userTable = rowUsers.Table.Clone();
                 userTable.ImportRow(rowUsers);
-                var returnedstring = await CreatePassword(TempDatasetTemplates.Tables[0].AsEnumerable().First(x => x["Template"].ToString().Equals(rowUsers["PrimaryTemplate"].ToString(), StringComparison.OrdinalIgnoreCase)), userTable, ResetPassword, LocalSQLDBConnection2);
-                Passwords.Add(new KeyValuePair<string, string>(rowUsers["Username"].ToString(), returnedstring));
+                // The tasks run at the same time, so each saves through a connection of its own.
+                var returnedstring = await CreatePassword(TempDatasetTemplates.Tables[0].AsEnumerable().First(x => x["Template"].ToString().Equals(rowUsers["PrimaryTemplate"].ToString(), StringComparison.OrdinalIgnoreCase)), userTable, ResetPassword);
+                lock (Passwords)
+                    Passwords.Add(new KeyValuePair<string, string>(rowUsers["Username"].ToString(), returnedstring));
             }
 
         }
@@ -208,10 +215,16 @@ namespace UserManagement
             PasswordDatatable.Rows.Add(row2);
 
             // get the password by the right method by the password type setting. Could be Birthday, CPR etc.
-            var returnedstring = await CreatePassword(SQLTable.Tables[0].Rows[0], PasswordDatatable, ResetPassword, LocalSQLDBConnection2);
-
-            if (LocalSQLDBConnection == null)
-                LocalSQLDBConnection2.Close();
+            string returnedstring;
+            try
+            {
+                returnedstring = await CreatePassword(SQLTable.Tables[0].Rows[0], PasswordDatatable, ResetPassword, LocalSQLDBConnection2);
+            }
+            finally
+            {
+                if (LocalSQLDBConnection == null)
+                    LocalSQLDBConnection2.Close();
+            }
 
             return returnedstring;
 
@@ -376,10 +389,15 @@ namespace UserManagement
             cmd.Parameters.AddWithValue("@Domain", Domain);
             cmd.Parameters.AddWithValue("@Password", Password);
 
-            await cmd.ExecuteNonQueryAsync();
-
-            if (LocalSQLDBConnection == null)
-                LocalSQLDBConnection2.Close();
+            try
+            {
+                await cmd.ExecuteNonQueryAsync();
+            }
+            finally
+            {
+                if (LocalSQLDBConnection == null)
+                    LocalSQLDBConnection2.Close();
+            }
         }
 
         public async Task DeleteSavedInitialPassword(string UserName)
@@ -654,8 +672,8 @@ namespace UserManagement
 
             MessageSubject = MessageSubject.Replace(Environment.NewLine, "").Replace("\n", "").Replace("\r", "").Replace(Environment.NewLine, "");
 
-            var myMessage = new MailMessage(FromUser, ToUser, MessageSubject, MessageBody);
-            var mySender = new SmtpClient();
+            using var myMessage = new MailMessage(FromUser, ToUser, MessageSubject, MessageBody);
+            using var mySender = new SmtpClient();
             myMessage.IsBodyHtml = true;               // Set mail to html format
 
             try

@@ -28,7 +28,7 @@ namespace UserManagement
         /// </summary>
         public async Task SendMailAsync(MailMessage Email, string MailUserName, string MailServer, string MailPassword, int PortNumber, bool UseSSL)
         {
-            SmtpClient smtpClient = new SmtpClient();
+            using SmtpClient smtpClient = new SmtpClient();
             Email.IsBodyHtml = true;
 
             try
@@ -669,6 +669,7 @@ Order By Students.StudieNr
                                 // The domain is compared without regard to case, so "School.local"
                                 // and "school.local" select the same account.
                                 DomainAccount domainAccount = DomainAccounts.First(x => x.Domain.Equals(Row2["FQDNAddUser"].ToString(), StringComparison.OrdinalIgnoreCase));
+                                Entry?.Dispose();
                                 Entry = new DirectoryEntry("LDAP://" + domainAccount.Domain, domainAccount.Domain + "\\" + domainAccount.Username, domainAccount.Password);
                                 UserOldDomain = Row2["FQDNAddUser"].ToString();
                             }
@@ -744,11 +745,8 @@ Order By Students.StudieNr
 
                         if (UPNInStr)
                         {
-                            if (User != null)
+                            if (User?.Properties["userPrincipalName"]?.Count > 0)
                             {
-                                // This assumes the found user always has a userPrincipalName
-                                // value. Unlike mail, office and description, there is no count
-                                // check before index 0.
                                 UPN = User.Properties["userPrincipalName"][0].ToString();
                                 SMSCodeDummy = SMSCodeDummy.Replace("<UPN>", UPN);
                             }
@@ -766,8 +764,8 @@ Order By Students.StudieNr
                         }
 
                         // This fallback runs when the directory gave no UPN, for example when no
-                        // user object was found. It takes the UPN stored in the database, or an
-                        // empty string if there is none.
+                        // user object was found or it has no userPrincipalName. It takes the UPN
+                        // stored in the database, or an empty string if there is none.
                         if (UPNInStr && string.IsNullOrWhiteSpace(UPN))
                         {
                             Attribute = await GetADAttributeFromDB(UserName, "userPrincipalName", "User");
@@ -875,6 +873,7 @@ Order By Students.StudieNr
                 }
 
             }
+            Entry?.Dispose();
             return (SMSArr);
         }
 

@@ -89,7 +89,7 @@ namespace UserManagement
             bool LokationInStr = false;
             bool NetBiosNameInStr = false;
             bool DBFieldsInStr = false;
-            bool PasswordOK;
+            bool PasswordOK = false;
 
             bool AddFirstChar2Path = false;
             bool AddLastChar2Path = false;
@@ -315,7 +315,7 @@ And (Students.Aktivitet = '" + Aktivitet.Replace("'", "''") + @"')
                     }
 
                     TableColumns = Convert.ToInt32(ListRowsStr.Substring(("Columns=").Length, ListRowsStr.IndexOf(EndStr) + 1 - ("Columns=").Length - 1).Trim());
-                    ListRowsStr = ListRowsStr.Substring(("Columns=").Length + TableColumns.ToString().Length - 3);
+                    ListRowsStr = ListRowsStr.Substring(("Columns=").Length + TableColumns.ToString().Length);
                     if (EndStr == " ")
                     {
                         TableParams = ListRowsStr.Substring(0, ListRowsStr.IndexOf(">"));
@@ -325,7 +325,7 @@ And (Students.Aktivitet = '" + Aktivitet.Replace("'", "''") + @"')
 
                     if (HTMLCode.IndexOf("<Labels Rows=") + 1 == 1)
                     {
-                        HTMLCode = HTMLCode.Substring(0, HTMLCode.IndexOf("<Labels Rows=") + 1) + HTMLCode.Substring(HTMLCode.LastIndexOf("</Labels>") + ("</Labels>").Length);
+                        HTMLCode = "<TableInStr>" + HTMLCode.Substring(HTMLCode.LastIndexOf("</Labels>") + ("</Labels>").Length);
                     }
                     else
                     {
@@ -362,7 +362,7 @@ And (Students.Aktivitet = '" + Aktivitet.Replace("'", "''") + @"')
 
                     if (HTMLCode.IndexOf("<List Rows=") + 1 == 1)
                     {
-                        HTMLCode = HTMLCode.Substring(0, HTMLCode.IndexOf("<List Rows=") + 1) + HTMLCode.Substring(HTMLCode.LastIndexOf("</List>") + ("</List>").Length);
+                        HTMLCode = "<ListInStr>" + HTMLCode.Substring(HTMLCode.LastIndexOf("</List>") + ("</List>").Length);
                     }
                     else
                     {
@@ -389,7 +389,7 @@ And (Students.Aktivitet = '" + Aktivitet.Replace("'", "''") + @"')
                 List<string> DBFields = new List<string>();
                 foreach (DataColumn col in TempDataset.Tables[0].Columns)
                 {
-                    if (col.ColumnName.ToLower() != "MobilePhone".ToLower() && HTMLCodeFind.Contains("<" + col.ColumnName + ">"))
+                    if (col.ColumnName.ToLower() != "MobilePhone".ToLower() && col.ColumnName.ToLower() != "CPR".ToLower() && HTMLCodeFind.Contains("<" + col.ColumnName + ">"))
                     {
                         DBFields.Add(col.ColumnName);
                         HTMLCodeFind = HTMLCodeFind.Replace("<" + col.ColumnName + ">", "");
@@ -685,6 +685,9 @@ Order By Students.StudieNr
                                         else
                                         {
                                             HTMLCodeDummy = HTMLCodeDummy.Replace("<Picture>", Options.PrivateBinPath + @"\..\Images\no_pict.png");
+                                            HTMLCodeDummy = HTMLCodeDummy.Replace("<Picture small>", Options.PrivateBinPath + @"\..\Images\no_pict.png");
+                                            HTMLCodeDummy = HTMLCodeDummy.Replace("<Picture medium>", Options.PrivateBinPath + @"\..\Images\no_pict.png");
+                                            HTMLCodeDummy = HTMLCodeDummy.Replace("<Picture large>", Options.PrivateBinPath + @"\..\Images\no_pict.png");
                                         }
                                     }
                                     else if (Options.includeImagesInMails)
@@ -742,7 +745,7 @@ Order By Students.StudieNr
                                 }
 
 
-                                if (PasswordInStr)
+                                if (PasswordInStr || PasswordAsterisksInStr)
                                 {
                                     PasswordOK = false;
                                     if ((UserTypes)TempDataset.Tables[0].Rows[InnerCounter]["UserTypes_ID"] != UserTypes.Student && (UserTypes)TempDataset.Tables[0].Rows[InnerCounter]["UserTypes_ID"] != UserTypes.Employee)
@@ -778,7 +781,7 @@ Order By Students.StudieNr
                                             }
                                         }
                                     }
-                                    if (PasswordOK)
+                                    if (PasswordOK && PasswordInStr)
                                     {
                                         string GeneratedPassword1 = (await GeneratePassword(new List<string> { UserName }, false, null)).First().Value;
 
@@ -816,7 +819,7 @@ Order By Students.StudieNr
 
                                     if (DefaultPwd == CurrentPwd)
                                     {
-                                        HTMLCodeDummy = HTMLCodeDummy.Replace("<Password asterisks>", !string.IsNullOrWhiteSpace(DefaultPwd) ? DefaultPwd : ReplaceWithEmptyString);
+                                        HTMLCodeDummy = HTMLCodeDummy.Replace("<Password asterisks>", PasswordOK && !string.IsNullOrWhiteSpace(DefaultPwd) ? DefaultPwd : ReplaceWithEmptyString);
                                     }
                                     else
                                     {
@@ -840,6 +843,7 @@ Order By Students.StudieNr
                                     if (UserOldDomain != TempDataset.Tables[0].Rows[InnerCounter]["FQDNAddUser"].ToString())
                                     {
                                         DomainAccount Domain = DomainAccounts.First(x => x.Domain == TempDataset.Tables[0].Rows[InnerCounter]["FQDNAddUser"].ToString());
+                                        Entry?.Dispose();
                                         Entry = new DirectoryEntry("LDAP://" + Domain.Domain, Domain.Domain + "\\" + Domain.Username, Domain.Password);
                                         UserOldDomain = TempDataset.Tables[0].Rows[InnerCounter]["FQDNAddUser"].ToString();
                                     }
@@ -898,7 +902,8 @@ Order By Students.StudieNr
                                         {
                                             S3 = null;
                                         }
-                                        HTMLCodeDummy = HTMLCodeDummy.Replace("<UPN>", !string.IsNullOrWhiteSpace(S3) ? S3 : ReplaceWithEmptyString);
+                                        if (!string.IsNullOrWhiteSpace(S3))
+                                            HTMLCodeDummy = HTMLCodeDummy.Replace("<UPN>", S3);
                                     }
                                 }
                                 User = null;
@@ -1074,6 +1079,7 @@ Order By Students.StudieNr
                     }
                 }
 
+                Entry?.Dispose();
                 return HTMLCodeAll.ToString();
             }
 

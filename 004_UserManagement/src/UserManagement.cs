@@ -88,8 +88,7 @@ namespace UserManagement {
                     // built from PreDBField and PostDBField alone.
                     if (MatchADAttributeFieldsTable["DBField"].ToString().ToLower() != "<not used>") {
                         // A HowToUpdateName matched by neither case leaves StudentsTable as it
-                        // was. On the first row it is still null, so the Close below would throw;
-                        // on later rows it closes a reader that is already closed.
+                        // was: still null on the first row, or a reader that is already closed.
                         switch (MatchADAttributeFieldsTable["HowToUpdateName"].ToString().ToLower()) {
                             case "first found occurrence":
                                 // The primary-template filter is kept only when the rule itself
@@ -138,7 +137,7 @@ namespace UserManagement {
                                 break;
                         }
 
-                        StudentsTable.Close();
+                        StudentsTable?.Close();
                     }
 
                     switch (MatchADAttributeFieldsTable["ADAttributeTypeName"].ToString().ToLower()) {

@@ -112,9 +112,11 @@ namespace UserManagement
                     if (FromUser.Contains(@"@".ToString()))
                         FromUser = FromUser.Substring(0, FromUser.IndexOf("@"));
 
-                    FromUser = GetEMailFromAD(FromUser, Domain, AD);
+                    string ADMail = GetEMailFromAD(FromUser, Domain, AD);
                     // The directory lookup returns "" when nothing is found, so the fallback then
-                    // builds the address from the domain alone.
+                    // builds the address from the account name and the domain.
+                    if (ADMail != "")
+                        FromUser = ADMail;
                     if (!FromUser.Contains(@"@".ToString()))
                     {
                         if (!Domain.StartsWith("@"))
@@ -287,9 +289,8 @@ Import-PSSession $Session -AllowClobber -DisableNameChecking
             // once cannot both query and add duplicate cache entries.
             lock (GetValueFromStudentsTableAsyncLock)
             {
-                // A cache lookup with UserType null accepts an entry cached for any user type.
                 result = valuesFromTable.FirstOrDefault(x => x.Column == Column
-                                                                && (UserType == null || x.UserType == UserType)
+                                                                && x.UserType == UserType
                                                                 && x.Ascending == Ascending
                                                                 && x.UseStudents_Before_Criteria == UseStudents_Before_Criteria
                                                                 && x.Template == Template

@@ -33,7 +33,6 @@ profilePath: \\fs\profiles\jhan
 
 dn: CN=Karen Persen,CN=Users,DC=school,DC=local
 sAMAccountName: kper
-userPrincipalName: kper@school.local
 
 dn: CN=SCHOOL,CN=Partitions,CN=Configuration,DC=school,DC=local
 objectClass: crossRef
@@ -47,6 +46,11 @@ nETBIOSName: SCHOOL
 
         public LdapFixture()
         {
+            // Mono's LDAP client races its own reader thread when it disconnects a bound connection
+            // (NullReferenceException in Novell's Connection.shutdown) when the two threads run on
+            // different cores, so the test process is kept on one core from here on.
+            string cpu = File.ReadAllLines("/proc/self/status").First(l => l.StartsWith("Cpus_allowed_list:")).Split('\t')[1].Split(',', '-')[0];
+            Process.Start("taskset", $"-a -c -p {cpu} {Process.GetCurrentProcess().Id}").WaitForExit();
             File.WriteAllText(ldif, Ldif);
             server = new StandIn("Ldap", ldif);
             Domain = "127.0.0.1:" + server.Port;
@@ -69,11 +73,16 @@ nETBIOSName: SCHOOL
         readonly SqlServerFixture db;
         public DirectoryTests(LdapFixture ldap, SqlServerFixture db) { this.ldap = ldap; this.db = db; }
 
-        /// <summary>The directory users jhan and kper (who has no mail, office or description) as students of a template whose domain is the stand-in's.</summary>
+        /// <summary>The directory users jhan and kper (who has no mail, office, description or UPN) as students of a template whose domain is the stand-in's and whose rule makes the UPN StudieNr@db.local.</summary>
         UserManagement.UserManagement WithStudent()
         {
             db.Execute($@"Delete From Students Where StudieNr In ('jhan', 'kper')
-Insert Into ConfigurationTable (Template, FQDNAddUser) Values ('Directory', '{ldap.Domain}')
+Insert Into ADAttributeTypes (ADAttributeTypeName) Values ('string') Declare @t int = SCOPE_IDENTITY()
+Insert Into ADAttributes (ADAttributeName, ADAttributeLength, ADAttributeType_ID) Values ('userPrincipalName', 0, @t) Declare @a int = SCOPE_IDENTITY()
+Insert Into HowToUpdate (HowToUpdateName) Values ('concatenate all occurrences') Declare @h int = SCOPE_IDENTITY()
+Insert Into ADAttributesConfigurationTable (Name) Values ('Directory') Declare @r int = SCOPE_IDENTITY()
+Insert Into ADAttributes_HowToUpdate_ConfigurationTable (ADAttributes_ID, ADAttribute_ID, HowToUpdate_ID, PreDBField, DBField, PostDBField, Append, UpdateUserADAttribute, UpdateGroupADAttribute) Values (@r, @a, @h, '', 'StudieNr', '@db.local', 0, 1, 0)
+Insert Into ConfigurationTable (Template, FQDNAddUser, ADAttributes_ID) Values ('Directory', '{ldap.Domain}', @r)
 Declare @n int = SCOPE_IDENTITY()
 Insert Into Students (StudieNr, TemplateNumber, PrimaryTemplateNumber, UserTypes_ID, Action, Fornavne, Efternavn, FullName, NeverReceiveSMS) Values ('jhan', @n, @n, 0, 'Add', 'Jens', 'Hansen', 'Jens Hansen', 0), ('kper', @n, @n, 0, 'Add', 'Karen', 'Persen', 'Karen Persen', 0)");
             var um = db.NewUserManagement();
@@ -120,6 +129,7 @@ Insert Into Students (StudieNr, TemplateNumber, PrimaryTemplateNumber, UserTypes
             var provider = (MailProvider)1;
             Assert.Equal("jhan@school.local", um.ReturnMailSenderBasedOnMailProvider(provider, "", ldap.Domain, "jhan@x.dk", new Utilities.AD()));
             Assert.Equal("jhan@" + ldap.Domain, um.ReturnMailSenderBasedOnMailProvider(provider, "", ldap.Domain, "jhan"));
+            Assert.Equal("kper@" + ldap.Domain, um.ReturnMailSenderBasedOnMailProvider(provider, "", ldap.Domain, "kper@x.dk", new Utilities.AD()));
         }
 
         [Fact]
@@ -128,7 +138,7 @@ Insert Into Students (StudieNr, TemplateNumber, PrimaryTemplateNumber, UserTypes
             var um = WithStudent();
             um.MaxSMSLength = 160;
             var sms = await um.GenerateSMS(null, "<UPN>|<Email>|<Office>|<Description>|<NetBiosName>", new[] { "jhan", "kper" }, null, false);
-            Assert.Equal(new[] { "jhan@school.local|jhan@school.local|Room 12|Teacher|SCHOOL", "kper@school.local||||SCHOOL" }, sms.Select(x => x.Message));
+            Assert.Equal(new[] { "jhan@school.local|jhan@school.local|Room 12|Teacher|SCHOOL", "kper@db.local||||SCHOOL" }, sms.Select(x => x.Message));
         }
 
         [Fact]
@@ -137,7 +147,7 @@ Insert Into Students (StudieNr, TemplateNumber, PrimaryTemplateNumber, UserTypes
             var um = WithStudent();
             var html = await um.ReplaceVariablesTags("<HomeDriveLetter>|<HomeDrivePath>|<ProfilePath>|<Email>|<Office>|<Description>|<UPN>|<NetBiosName>", new[] { "jhan" }, null, null, false, false, false, false, null, SortOrder.Fullname, false, 0, new UserManagement.UserManagement.MergeLetterOptions());
             Assert.Contains(@"H:|\\fs\home\jhan|\\fs\profiles\jhan|jhan@school.local|Room 12|Teacher|jhan@school.local|SCHOOL", html);
-            Assert.Equal("|||kper@school.local", await um.ReplaceVariablesTags("<Email>|<Office>|<Description>|<UPN>", new[] { "kper" }, null, null, false, false, false, false, null, SortOrder.Fullname, false, 0, new UserManagement.UserManagement.MergeLetterOptions()));
+            Assert.Equal("|||kper@db.local", await um.ReplaceVariablesTags("<Email>|<Office>|<Description>|<UPN>", new[] { "kper" }, null, null, false, false, false, false, null, SortOrder.Fullname, false, 0, new UserManagement.UserManagement.MergeLetterOptions()));
         }
     }
 }

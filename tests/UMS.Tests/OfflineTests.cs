@@ -99,7 +99,7 @@ namespace UMS.Tests.Offline
             Assert.True(um.OnlyDigits("0123"));
             Assert.False(um.OnlyDigits("12 3") || um.OnlyDigits(""));
             Assert.True(UM.CheckIfMailAdressIsValid("jens@skole.dk"));
-            Assert.False(UM.CheckIfMailAdressIsValid("jens skole.dk"));
+            Assert.False(UM.CheckIfMailAdressIsValid("jens skole.dk") || UM.CheckIfMailAdressIsValid(""));
             Assert.Equal(3, um.LowestLength(5, "abc"));
             Assert.Equal(2, um.LowestLength(2, "abc"));
         }

@@ -104,8 +104,9 @@ namespace UMS.Tests.Sql
             int type = Insert("ADAttributeTypes", new { ADAttributeTypeName = "string" });
             int first = Insert("HowToUpdate", new { HowToUpdateName = "first found occurrence" });
             int all = Insert("HowToUpdate", new { HowToUpdateName = "concatenate all occurrences" });
+            int unknown = Insert("HowToUpdate", new { HowToUpdateName = "unknown" });
             int rules = Insert("ADAttributesConfigurationTable", new { Name = "Rules" });
-            foreach (var (name, how, pre, post) in new[] { ("department", first, "pre-", "-post"), ("description", all, "", "") })
+            foreach (var (name, how, pre, post) in new[] { ("department", first, "pre-", "-post"), ("description", all, "", ""), ("title", unknown, "T", "") })
                 Insert("ADAttributes_HowToUpdate_ConfigurationTable", new { ADAttributes_ID = rules, ADAttribute_ID = Insert("ADAttributes", new { ADAttributeName = name, ADAttributeLength = 0, ADAttributeType_ID = type }), HowToUpdate_ID = how, PreDBField = pre, DBField = "Lokation", PostDBField = post, Append = how == first, UpdateUserADAttribute = true, UpdateGroupADAttribute = false });
             var t = Template(adAttributes: rules);
             var other = Template();
@@ -118,6 +119,7 @@ namespace UMS.Tests.Sql
             Assert.Equal(("department", "pre-A-post", "Lokation", true), (department.Name, department.Value, department.DBField, department.Append));
             Assert.Equal(new[] { "A", "B" }, (await um.GetADAttributeFromDB(u, "description", "user")).Value.Split(';').OrderBy(x => x));
             Assert.Equal("pre-C-post", (await um.GetADAttributeFromDB(v, "department", "user")).Value);
+            Assert.Equal("T", (await um.GetADAttributeFromDB(u, "title", "user")).Value);
             Assert.True(await um.CheckIfADAttributeIsUsedOnTemplate(t.Name, "department", "user"));
             Assert.False(await um.CheckIfADAttributeIsUsedOnTemplate(t.Name, "department", "group"));
         }
@@ -134,12 +136,19 @@ namespace UMS.Tests.Sql
         {
             var birthday = Template(new { PasswordComboBox = "Birthday", PasswordPreTextBox = "B" });
             var random = Template(new { PasswordComboBox = "Random custom", PasswordPreTextBox = "R", PasswordRandomCustom = "z", PasswordRandomCustomLength = 3 });
-            string a = New("pa"), b = New("pb");
+            string a = New("pa"), b = New("pb"), c = New("pc"), d = New("pd");
             Student(a, birthday, new { Birthday = "010203" });
             Student(b, random, new { Birthday = "040506" });
+            Student(c, random);
+            Student(d, random);
 
             var passwords = await um.GeneratePassword(new List<string> { a, b });
             Assert.Equal(new[] { (a, "B010203"), (b, "Rzzz") }, passwords.OrderBy(x => x.Key == b).Select(x => (x.Key, x.Value)));
+            using (var withoutMars = new SqlConnection(um.GenerateConnectionString().Replace("MultipleActiveResultSets=True", "MultipleActiveResultSets=False")))
+            {
+                withoutMars.Open();
+                Assert.Equal(2, (await um.GeneratePassword(new List<string> { c, d }, false, withoutMars)).Count(x => x.Value == "Rzzz"));
+            }
             Assert.Equal("school.local|Rzzz|Rzzz", Read($"Select Domain, Password, (Select InitialPassword From Students Where StudieNr = UserName) From UserInitialPasswords Where UserName = '{b}'"));
             Assert.Null(Read($"Select * From UserInitialPasswords Where UserName = '{a}'"));
 
@@ -185,6 +194,8 @@ namespace UMS.Tests.Sql
         [Fact]
         public async Task GetTemplateMaxLastModifiedDate_IsTheLatestChange()
         {
+            um.SQLCommand("Update ConfigurationTable Set LastModified = Null", 60, new List<SqlParameter>());
+            Assert.Equal(DateTime.MinValue, await um.GetTemplateMaxLastModifiedDate());
             var latest = new DateTime(2099, 1, 2, 3, 4, 5);
             Insert("ConfigurationTable", new { Template = New("T"), LastModified = latest });
             Assert.Equal(latest, await um.GetTemplateMaxLastModifiedDate());
@@ -269,7 +280,10 @@ namespace UMS.Tests.Sql
         public void GetValueFromStudentsTable_ReadsTheUsersColumn_OrReportsNoUser()
         {
             var p = Person();
-            Assert.Equal("0101011234", um.GetValueFromStudentsTable(p.User, "CPR"));
+            string employee = New("e");
+            Student(employee, Template(), new { CPR = "0202021234", UserTypes_ID = 0 });
+            Assert.Equal("0101011234", um.GetValueFromStudentsTable(p.User, "CPR", UserTypes.Student));
+            Assert.Equal("0202021234", um.GetValueFromStudentsTable(employee, "CPR"));
             Assert.Equal("", um.GetValueFromStudentsTable(New("p"), "CPR", ThrowException: false));
             Assert.Equal(UMSExceptionCode.NoUserExistsInStudentsCriteriaTable, Assert.Throws<UMSException>(() => um.GetValueFromStudentsTable(New("p"), "CPR")).ExceptionCode);
         }
@@ -347,7 +361,7 @@ namespace UMS.Tests.Sql
         }
 
         [Fact]
-        public async Task ReplaceVariablesTags_LaysTheUsersOutInATable()
+        public async Task ReplaceVariablesTags_LaysTheUsersOutInATableOrList_AndHidesIDNumbers()
         {
             var t = Template();
             string a = New("la"), b = New("lb");
@@ -355,6 +369,17 @@ namespace UMS.Tests.Sql
             Student(b, t, new { FullName = "Bo Bak" });
             Assert.Equal($"Class <table style=\"width:100%;\" > <tr><td style=\"width:50%;\">Anna Ahl {a}</td><td style=\"width:50%;\">Bo Bak {b}</td></tr></table> end",
                 await um.ReplaceVariablesTags("Class <Labels Rows=1 Columns=2><Name> <Username></Labels> end", new[] { b, a }, null, null, false, false, false, false, "", SortOrder.Fullname, false, 0, new UM.MergeLetterOptions()));
+            Assert.Equal("<table style=\"width:100%;\" > <tr><td style=\"width:50%;\">Anna Ahl</td><td style=\"width:50%;\">Bo Bak</td></tr></table> end",
+                await um.ReplaceVariablesTags("<Labels Rows=1 Columns=2><Name></Labels> end", new[] { b, a }, null, null, false, false, false, false, "", SortOrder.Fullname, false, 0, new UM.MergeLetterOptions()));
+            Assert.Equal("Anna Ahl;Bo Bak; end",
+                await um.ReplaceVariablesTags("<List Rows=x><Name>;</List> end", new[] { b, a }, null, null, false, false, false, false, "", SortOrder.Fullname, false, 0, new UM.MergeLetterOptions()));
+
+            // The password is the CPR column, and ID numbers are not to be shown.
+            string c = New("lc");
+            Student(c, Template(new { PasswordComboBox = "CPR", PasswordPreTextBox = "Pw" }), new { CPR = "1" });
+            Insert("Passwords", new { UserName = c, Password = "20 53 117" });
+            um.EnCryptedKey = "ABCD";
+            Assert.Equal("<CPR>||", await um.ReplaceVariablesTags("<CPR>|<Password>|<Password asterisks>", new[] { c }, null, null, false, false, false, false, "", SortOrder.Fullname, false, 0, new UM.MergeLetterOptions()));
         }
 
         [Fact]
