@@ -9,4 +9,4 @@ exec 3< <(exec setsid dotnet run -c Release --project stubs/SqlServer -- 0 "$db"
 server=$!
 trap 'kill -- -$server 2>/dev/null; rm -f "$db"' EXIT
 while read -r line <&3 && [[ $line != LISTENING* ]]; do :; done
-mono /tmp/ums-example/Example.exe "127.0.0.1,${line#LISTENING }" 004_UserManagement/Database/Schema.sql
+mono /tmp/ums-example/Example.exe "127.0.0.1,${line#LISTENING }" UserManagement/Database/Schema.sql

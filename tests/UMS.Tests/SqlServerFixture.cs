@@ -17,7 +17,7 @@ namespace UMS.Tests
         public SqlServerFixture()
         {
             Server = new StandIn("SqlServer", dbFile);
-            foreach (string batch in Regex.Split(File.ReadAllText(Path.Combine(StandIn.RepoRoot, "004_UserManagement", "Database", "Schema.sql")), @"^\s*GO\s*$", RegexOptions.Multiline))
+            foreach (string batch in Regex.Split(File.ReadAllText(Path.Combine(StandIn.RepoRoot, "UserManagement", "Database", "Schema.sql")), @"^\s*GO\s*$", RegexOptions.Multiline))
                 if (!string.IsNullOrWhiteSpace(batch))
                     Execute(batch);
         }
