@@ -59,7 +59,7 @@ public partial class UserManagement
     /// </summary>
     public string[] GetTableFieldNames(string TableName)
     {
-        // Blocks until the async lambda finishes, so the caller doesn't need to change
+        // Blocks until the asynchronous version finishes.
         return Task.Run(async () => await GetTableFieldNamesAsync(TableName)).GetAwaiter().GetResult();
     }
 
@@ -138,11 +138,11 @@ public partial class UserManagement
         }
 
         sqlstr += SqlTableStr.ToString()+")\r\n"; 
-        var sqlcmd2 = new SqlCommand(sqlstr, SQLDBConnection);
-        sqlcmd2.CommandTimeout = CommandTimeOut;
-        sqlcmd2.Parameters.AddWithValue("@TableName", TableName ?? "");
+        var sqlcmd = new SqlCommand(sqlstr, SQLDBConnection);
+        sqlcmd.CommandTimeout = CommandTimeOut;
+        sqlcmd.Parameters.AddWithValue("@TableName", TableName ?? "");
 
-        await sqlcmd2.ExecuteNonQueryAsync();
+        await sqlcmd.ExecuteNonQueryAsync();
         TablesCreated.Add(TableName);
     }
     /// <summary>
@@ -253,18 +253,18 @@ public partial class UserManagement
         string  SQLstr  = "Select Max(LastModified) As MaxLastModified From ConfigurationTable";
 
         var     cmd     = new SqlCommand(SQLstr, SQLDBConnection) {CommandTimeout = this.CommandTimeOut};
-        var     drTables = await cmd.ExecuteReaderAsync();
-        if (!drTables.HasRows)
+        var     drMaxLastModified = await cmd.ExecuteReaderAsync();
+        if (!drMaxLastModified.HasRows)
         {
-            drTables.Close();
+            drMaxLastModified.Close();
             return DateTime.MinValue;
         }
 
-        drTables.Read();
+        drMaxLastModified.Read();
 
-        DateTime Result = drTables["MaxLastModified"] is DateTime MaxLastModified ? MaxLastModified : DateTime.MinValue;
+        DateTime Result = drMaxLastModified["MaxLastModified"] is DateTime MaxLastModified ? MaxLastModified : DateTime.MinValue;
 
-        drTables.Close();
+        drMaxLastModified.Close();
         return Result;
 
     }
@@ -280,29 +280,27 @@ public partial class UserManagement
     /// <returns>SQL string.</returns>
     public async Task<string> CopyTable(string SourceTableName, string DestinationTableName, List<string> ExcludedColumns, string Where = "")
     {
-        var SourceTableEXISTS = await DoesTableExist(SourceTableName);
-        if (!SourceTableEXISTS)
+        if (!await DoesTableExist(SourceTableName))
         {
             return "";
         }
-        var DestinationTableEXISTS = await DoesTableExist(DestinationTableName);
-        if (!DestinationTableEXISTS)
+        if (!await DoesTableExist(DestinationTableName))
         {
             return "";
         }
 
 
 
-        string[] TableFieldNames            = GetTableFieldNames(SourceTableName);
+        string[] SourceTableFieldNames      = GetTableFieldNames(SourceTableName);
         string[] DestinationTableFieldNames = GetTableFieldNames(DestinationTableName);
-        if (TableFieldNames == null || DestinationTableFieldNames == null)
+        if (SourceTableFieldNames == null || DestinationTableFieldNames == null)
         {
             return "";
         }
 
-        for (int i = 0; i < TableFieldNames.Length; i++)
+        for (int i = 0; i < SourceTableFieldNames.Length; i++)
         {
-            TableFieldNames[i] = TableFieldNames[i].ToLower();
+            SourceTableFieldNames[i] = SourceTableFieldNames[i].ToLower();
         }
         for (int i = 0; i < ExcludedColumns.Count; i++)
         {
@@ -312,7 +310,7 @@ public partial class UserManagement
         string sqlstr = "";
         foreach (string s in DestinationTableFieldNames)
         {
-            if (TableFieldNames.Contains(s.ToLower()))
+            if (SourceTableFieldNames.Contains(s.ToLower()))
             {
                 if (!ExcludedColumns.Contains(s.ToLower()))
                 {
@@ -493,8 +491,7 @@ public partial class UserManagement
             {    
                 MemoryStream ms = new MemoryStream();
                 ((Bitmap)sp.Value).Save(ms, ((Bitmap)sp.Value).RawFormat);
-                byte[]       img = ms.ToArray();
-                sp.Value = img;
+                sp.Value = ms.ToArray();
                 sp.SqlDbType = SqlDbType.Image;
             }
 
@@ -748,15 +745,13 @@ public partial class UserManagement
 
         KeyLength = Key.Length;
 
-        int loopTo = Text.Length;
-        for (i = 0; i < loopTo; i++)
+        for (i = 0; i < Text.Length; i++)
         {
             j = (j + 2) % KeyLength;
-            char re = Text[i];
-            int mi  = Key[j + 1];
+            char TextChar = Text[i];
+            int KeyChar = Key[j + 1];
 
-            char sReturn = (char)(re ^ mi);
-            ret = ret + sReturn.ToString();
+            ret = ret + ((char)(TextChar ^ KeyChar)).ToString();
         }
 
         return ret;

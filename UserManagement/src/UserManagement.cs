@@ -35,8 +35,8 @@ namespace UserManagement {
         /// <param name="ADType">The type of AD object (e.g., user or group) whose attributes need to be retrieved.</param>
         /// <returns>An AD_Attribute object containing details about the retrieved attribute, or an empty instance if no data is found.</returns>
         public async Task<AD_Attribute> GetADAttributeFromDB(string UserName, string ADAttribute, string ADType) {
-            SqlDataReader StudentsTable = null; //Buffer
-            bool UsePrimaryTemplate = true; //Buffer
+            SqlDataReader StudentsTable = null;
+            bool UsePrimaryTemplate = true;
 
             AD_Attribute Result = new();
             // Uses its own connection, not SQLDBConnection, because several readers are opened one
@@ -552,47 +552,47 @@ namespace UserManagement {
 
             EntireTableDataSet.Tables[0].CreateDataReader().GetSchemaTable();
 
-            List<string> Colums = new();
-            foreach (DataColumn ColumnName in EntireTableDataSet.Tables[0].Columns) {
+            List<string> ColumnNames = new();
+            foreach (DataColumn Column in EntireTableDataSet.Tables[0].Columns) {
                 // Excluded names are matched without regard to case. Names that do not exist are
                 // ignored.
-                if (!ExcludedColumns.Contains(ColumnName.ColumnName, StringComparer.OrdinalIgnoreCase)) {
-                    Colums.Add(ColumnName.ColumnName);
+                if (!ExcludedColumns.Contains(Column.ColumnName, StringComparer.OrdinalIgnoreCase)) {
+                    ColumnNames.Add(Column.ColumnName);
                 }
             }
 
             // ToTable with distinct set to false keeps only the chosen columns, in the original
             // column order.
-            DataTable Result = EntireTableDataSet.Tables[0].DefaultView.ToTable(false, Colums.ToArray()).Copy();
+            DataTable Result = EntireTableDataSet.Tables[0].DefaultView.ToTable(false, ColumnNames.ToArray()).Copy();
 
             foreach (DataRow Row in EntireTableDataSet.Tables[1].Rows) {
 
                 if (!ExcludedColumns.Contains(Row["COLUMN_NAME"].ToString(), StringComparer.OrdinalIgnoreCase)) {
-                    // The lookup uses the same column names as the template, so NewRow is found
+                    // The lookup uses the same column names as the template, so Column is found
                     // for every column that was not excluded.
-                    DataColumn NewRow = Result.Columns[Row["COLUMN_NAME"].ToString()];
+                    DataColumn Column = Result.Columns[Row["COLUMN_NAME"].ToString()];
                     if (Row["COLUMN_DEFAULT"] != DBNull.Value) {
-                        if (NewRow.DataType == typeof(System.Boolean)) {
+                        if (Column.DataType == typeof(System.Boolean)) {
                             switch (Row["COLUMN_DEFAULT"].ToString().ToLower()) {
                                 // SQL Server keeps bit defaults wrapped in parentheses, for
                                 // example ((1)) or ('true'). Any other form leaves the column
                                 // without a default.
                                 case {} when Row["COLUMN_DEFAULT"].ToString().ToLower().Equals("('false')") || Row["COLUMN_DEFAULT"].ToString().ToLower().Equals("((0))"):
-                                    NewRow.DefaultValue = false;
+                                    Column.DefaultValue = false;
                                     break;
                                 case {} when Row["COLUMN_DEFAULT"].ToString().ToLower().Equals("('true')") || Row["COLUMN_DEFAULT"].ToString().ToLower().Equals("((1))"):
-                                    NewRow.DefaultValue = true;
+                                    Column.DefaultValue = true;
                                     break;
                             }
-                        } else if (NewRow.DataType == typeof(System.Int32)) {
+                        } else if (Column.DataType == typeof(System.Int32)) {
                             if (Row["COLUMN_DEFAULT"].ToString().Contains("((")) {
                                 // Turns a stored default of ((5)) into "5". The DataColumn
                                 // converts the string to Int32 when it is set.
-                                NewRow.DefaultValue = Row["COLUMN_DEFAULT"].ToString().Replace("((", "").Replace("))", "");
+                                Column.DefaultValue = Row["COLUMN_DEFAULT"].ToString().Replace("((", "").Replace("))", "");
                             } else {
-                                NewRow.DefaultValue = Row["COLUMN_DEFAULT"];
+                                Column.DefaultValue = Row["COLUMN_DEFAULT"];
                             }
-                        } else if (NewRow.DataType == typeof(System.String)) {
+                        } else if (Column.DataType == typeof(System.String)) {
                             string defaultValue = Row["COLUMN_DEFAULT"].ToString();
                             // Removes the wrapping from a stored string default, for example
                             // (N'abc') gives abc and ('abc') gives abc. Any other form has one
@@ -609,14 +609,14 @@ namespace UserManagement {
                                 defaultValue = defaultValue.Remove(defaultValue.Length - 1, 1);
                             }
 
-                            NewRow.DefaultValue = defaultValue;
+                            Column.DefaultValue = defaultValue;
                         }
                     }
 
                     // MaxLength is set only on string columns. For max-length types SQL Server
                     // reports -1, which DataColumn treats as no limit.
-                    if (Row["CHARACTER_MAXIMUM_LENGTH"] != DBNull.Value && NewRow.DataType == typeof(System.String)) {
-                        NewRow.MaxLength = (int)Row["CHARACTER_MAXIMUM_LENGTH"];
+                    if (Row["CHARACTER_MAXIMUM_LENGTH"] != DBNull.Value && Column.DataType == typeof(System.String)) {
+                        Column.MaxLength = (int)Row["CHARACTER_MAXIMUM_LENGTH"];
                     }
                 }
             }
