@@ -45,18 +45,18 @@ namespace UserManagement
                 bulkCopy.DestinationTableName = DBTableName;
                 bulkCopy.BulkCopyTimeout = CommandTimeOut;
 
-                foreach (DataColumn mapping in resultTable.Columns)
+                foreach (DataColumn column in resultTable.Columns)
                 {
                     // Columns are matched to destination fields ignoring case. The mapping then
                     // uses the real destination spelling. A source column with no match throws
                     // before any row is sent, so nothing is written.
-                    var fieldName=TableFieldNames.FirstOrDefault(x => x.ToLower()==mapping.ColumnName.ToLower());
+                    var fieldName=TableFieldNames.FirstOrDefault(x => x.ToLower()==column.ColumnName.ToLower());
 
                     if(string.IsNullOrWhiteSpace(fieldName))
                     {
-                        throw new Exception("Column not found = " + mapping.ColumnName);
+                        throw new Exception("Column not found = " + column.ColumnName);
                     }
-                    bulkCopy.ColumnMappings.Add(mapping.ColumnName, fieldName);
+                    bulkCopy.ColumnMappings.Add(column.ColumnName, fieldName);
                 }
 
                 try {
@@ -310,8 +310,7 @@ Where
                 var imageBytes = ms.ToArray();
 
                 // Convert byte[] to Base64 String
-                var base64String = Convert.ToBase64String(imageBytes);
-                return base64String;
+                return Convert.ToBase64String(imageBytes);
             }
         }
         public string ImageToBase64(string PicturePath)
@@ -332,8 +331,7 @@ Where
 
             // Convert byte[] to Image
             ms.Write(imageBytes, 0, imageBytes.Length);
-            var image = Image.FromStream(ms, true);
-            return image;
+            return Image.FromStream(ms, true);
         }
 
         public byte[] ImageToByteArray(Image imageIn, ImageFormat format)
@@ -521,7 +519,7 @@ Insert Into JobLogs (ProgramName, RunDate, RunStart, RunEnd, ElapsedSeconds, Log
         {
             var CanBeUsedOnUserType = 0;
 
-            var HTMLCodeFromDB = "HTMLCode";
+            var HTMLCodeColumn = "HTMLCode";
             string HTMLCodeStr = null;
 
             using (var LocalSQLDBConnection = await Connect2SQLServerNoErrorHandlingAsync(""))
@@ -544,33 +542,33 @@ Insert Into JobLogs (ProgramName, RunDate, RunStart, RunEnd, ElapsedSeconds, Log
                         switch (LanguageID)
                         {
                             case (int) Languages.Danish:
-                                HTMLCodeFromDB = "HTMLCodeDK";
+                                HTMLCodeColumn = "HTMLCodeDK";
                                 break;
                             case (int) Languages.English:
-                                HTMLCodeFromDB = "HTMLCode";
+                                HTMLCodeColumn = "HTMLCode";
                                 break;
                         }
 
                         // When no template exists for the requested language, the first language
                         // listed for this ID is used instead. A language outside Danish and
                         // English leaves the column chosen earlier in place.
-                        if (myReader[HTMLCodeFromDB].ToString() == "")
+                        if (myReader[HTMLCodeColumn].ToString() == "")
                         {
                             var ITRuleLanguages = await GetITRuleLanguages(ID);
                             LanguageID = Convert.ToInt32(ITRuleLanguages[0]);
                             switch (LanguageID)
                             {
                                 case (int) Languages.Danish:
-                                    HTMLCodeFromDB = "HTMLCodeDK";
+                                    HTMLCodeColumn = "HTMLCodeDK";
                                     break;
                                 case (int) Languages.English:
-                                    HTMLCodeFromDB = "HTMLCode";
+                                    HTMLCodeColumn = "HTMLCode";
                                     break;
                             }
                         }
                     }
 
-                    HTMLCodeStr = myReader[HTMLCodeFromDB].ToString();
+                    HTMLCodeStr = myReader[HTMLCodeColumn].ToString();
 
                     // A template that is blank in every language checked gives an empty result.
                     if (string.IsNullOrWhiteSpace(HTMLCodeStr))

@@ -60,7 +60,7 @@ namespace UserManagement
             }
 
             // Igennem hver variabel i users table og find alle unikke templates
-            DataTable UniqueTempletesInTableUsers = TempDatasetUsers.Tables[0].DefaultView.ToTable(true, new string[] { "PrimaryTemplate" });
+            DataTable UniqueTemplatesInTableUsers = TempDatasetUsers.Tables[0].DefaultView.ToTable(true, new string[] { "PrimaryTemplate" });
 
             SQLCommand = new SqlCommand(
                                 "\r\nSelect Template" + 
@@ -88,7 +88,7 @@ namespace UserManagement
                                 "\r\nFrom ConfigurationTable" +
                                 "\r\nLeft Join PasswordSettings On PasswordSettings.ID = ConfigurationTable.PasswordSettings_ID" +
                                 "\r\nWhere" +
-                                "\r\n(Template In (" + string.Join(", ", UniqueTempletesInTableUsers.AsEnumerable().Select(x => "'" + x["PrimaryTemplate"].ToString().Replace("'", "''") + "'")) + "))\r\n",
+                                "\r\n(Template In (" + string.Join(", ", UniqueTemplatesInTableUsers.AsEnumerable().Select(x => "'" + x["PrimaryTemplate"].ToString().Replace("'", "''") + "'")) + "))\r\n",
                                 LocalSQLDBConnection2) {CommandTimeout = CommandTimeOut };
             da = new SqlDataAdapter(SQLCommand);
             TempDatasetTemplates = new DataSet();
@@ -99,16 +99,16 @@ namespace UserManagement
             List<Task> TaskList = new List<Task>();
 
             // Hver task i chunk
-            var chunkedTasks = ChunkifyDataTable(TempDatasetUsers.Tables[0], 100);
+            var userRowChunks = ChunkifyDataTable(TempDatasetUsers.Tables[0], 100);
 
             try
             {
-                foreach (var taskList in chunkedTasks)
+                foreach (var userRowChunk in userRowChunks)
                 {
                     TaskList.Clear();
-                    foreach (var item in taskList)
+                    foreach (var userRow in userRowChunk)
                     {
-                        TaskList.Add(ProcessOnePasswordTask(item));
+                        TaskList.Add(ProcessOnePasswordTask(userRow));
                     }
 
                     await Task.WhenAll(TaskList);
@@ -171,11 +171,11 @@ namespace UserManagement
                                 "\r\n(Template = @Template)\r\n",
                                 LocalSQLDBConnection2) {CommandTimeout = CommandTimeOut }; 
             SQLCommand.Parameters.AddWithValue("@Template", Template);
-            DataSet SQLTable = new DataSet();
+            DataSet SettingsDataSet = new DataSet();
             SqlDataAdapter da = new SqlDataAdapter(SQLCommand);
-            da.Fill(SQLTable);          
+            da.Fill(SettingsDataSet);          
             
-            if (SQLTable.Tables[0].Rows.Count == 0)
+            if (SettingsDataSet.Tables[0].Rows.Count == 0)
             {
                 if (LocalSQLDBConnection == null)
                     LocalSQLDBConnection2.Close();
@@ -198,27 +198,27 @@ namespace UserManagement
             PasswordDatatable.Columns.Add(Col);
 
             // Indsæt nu det nye password i table datatable pt. en row
-            var row2 = PasswordDatatable.NewRow();
-            row2["FirstName"] = FirstName;
-            row2["SurName"] = LastName;
-            row2["Username"] = UserName;
-            row2["CPR"] = CPR;
+            var UserRow = PasswordDatatable.NewRow();
+            UserRow["FirstName"] = FirstName;
+            UserRow["SurName"] = LastName;
+            UserRow["Username"] = UserName;
+            UserRow["CPR"] = CPR;
             if ((string.IsNullOrWhiteSpace(Birthday)) || (Birthday is null))
-                row2["Birthday"] = DBNull.Value;
+                UserRow["Birthday"] = DBNull.Value;
             else
-                row2["Birthday"] = Birthday;
+                UserRow["Birthday"] = Birthday;
             if ((string.IsNullOrWhiteSpace(InitialPassword)) || (InitialPassword is null))
-                row2["InitialPassword"] = DBNull.Value;
+                UserRow["InitialPassword"] = DBNull.Value;
             else
-                row2["InitialPassword"] = InitialPassword;
-            row2["IDFromAdministrativeSystem"] = IDFromAdministrativeSystem;
-            PasswordDatatable.Rows.Add(row2);
+                UserRow["InitialPassword"] = InitialPassword;
+            UserRow["IDFromAdministrativeSystem"] = IDFromAdministrativeSystem;
+            PasswordDatatable.Rows.Add(UserRow);
 
             // get the password by the right method by the password type setting. Could be Birthday, CPR etc.
             string returnedstring;
             try
             {
-                returnedstring = await CreatePassword(SQLTable.Tables[0].Rows[0], PasswordDatatable, ResetPassword, LocalSQLDBConnection2);
+                returnedstring = await CreatePassword(SettingsDataSet.Tables[0].Rows[0], PasswordDatatable, ResetPassword, LocalSQLDBConnection2);
             }
             finally
             {
@@ -426,11 +426,11 @@ namespace UserManagement
         {
             try
             {
-                string IgnorePassword1 = EnumHelper.GetEnumDescription(IgnoreSystemName);
+                string IgnoreSystemDescription = EnumHelper.GetEnumDescription(IgnoreSystemName);
 
-                // Undgå at Enum = 0 bliver til IgnorePassword 1 = "None"
+                // Undgå at Enum = 0 bliver til IgnoreSystemDescription = "None"
                 if (IgnoreSystemName == PasswordSystemsName.None)
-                    IgnorePassword1 = "";
+                    IgnoreSystemDescription = "";
 
                 // Create the Command and Parameter objects.
                 SqlCommand cmd = new SqlCommand("SPSavePasswordChange")
@@ -448,7 +448,7 @@ namespace UserManagement
                 cmd.Parameters["@UserName"].Value = UserName;
                 cmd.Parameters["@Password"].Value = Password;
                 cmd.Parameters["@ChangedDateTime"].Value = ConvertDateToSQLDefaultString(PwdChangedDato);
-                cmd.Parameters["@IgnoreSystemName"].Value = IgnorePassword1;                    
+                cmd.Parameters["@IgnoreSystemName"].Value = IgnoreSystemDescription;                    
 
                 await cmd.ExecuteNonQueryAsync();
                 cmd.Dispose();
@@ -597,7 +597,7 @@ namespace UserManagement
             if (SQLDBConnection == null || SQLDBConnection.State != ConnectionState.Open)
                 return;
 
-            SqlCommand SQLCommand2 = new SqlCommand(
+            SqlCommand MailAccountCmd = new SqlCommand(
                 "\r\nSelect MailAccounts.Mail_ID As ID" +
                 "\r\nFrom Table_DatabaseInformation"+ 
                 "\r\nJoin MailAccounts On (Table_DatabaseInformation.GlobalMailAddress = MailAccounts.Mail_ID)" +
@@ -606,8 +606,7 @@ namespace UserManagement
                 "\r\nAnd (IsNull(MailAccountTo, '') <> '')" +
                 "\r\nAnd (IsNull(MailAccountMailServer, '') <> '')\r\n", SQLDBConnection);
 
-            var myReader = await SQLCommand2.ExecuteReaderAsync();
-            using (SqlDataReader reader = myReader)
+            using (var myReader = await MailAccountCmd.ExecuteReaderAsync())
             {
                 if (myReader.HasRows)
                 {
@@ -635,7 +634,7 @@ namespace UserManagement
             if (SQLDBConnection == null || SQLDBConnection.State != ConnectionState.Open)
                 return;
 
-            SqlCommand SQLCommand2 = new SqlCommand(
+            SqlCommand MailAccountCmd = new SqlCommand(
                 "\r\nSelect MailAccounts.Mail_ID As ID" +
                 "\r\nFrom ConfigurationTable" +
                 "\r\nJoin MailAccounts On(ConfigurationTable.Mail_ID = MailAccounts.Mail_ID)" +
@@ -644,10 +643,9 @@ namespace UserManagement
                 "\r\nAnd (IsNull(MailAccountTo, '') <> '')" +
                 "\r\nAnd (IsNull(MailAccountMailServer, '') <> '')" +
                 "\r\nAnd (Template = @TemplateName)\r\n", SQLDBConnection) { CommandTimeout = CommandTimeOut };
-            SQLCommand2.Parameters.AddWithValue("@TemplateName", (object)TemplateName ?? DBNull.Value);
+            MailAccountCmd.Parameters.AddWithValue("@TemplateName", (object)TemplateName ?? DBNull.Value);
 
-            var myReader = await SQLCommand2.ExecuteReaderAsync();
-            using (SqlDataReader reader = myReader)
+            using (var myReader = await MailAccountCmd.ExecuteReaderAsync())
             {
                 if (myReader.HasRows)
                 {

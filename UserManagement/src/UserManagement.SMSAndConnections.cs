@@ -66,7 +66,7 @@ namespace UserManagement
             DataRow Row;
             DataSet TempDataset = new DataSet();
             AD AD_WEB = new AD();
-            List<DataRow> DBFieldDataset = new List<DataRow>();
+            List<DataRow> DBFieldRows = new List<DataRow>();
             bool UPNInStr = false;
             bool PasswordInStr = false;
             bool EmailInStr = false;
@@ -121,7 +121,7 @@ namespace UserManagement
             string SenderFullName = "";
             string SenderMobilePhone = "";
             DataSet TempDataset2;
-            List<KeyValuePair<string, string>> NewPasswordsCache;
+            List<KeyValuePair<string, string>> NewPasswords;
 
             SMSCode = SMSText;
 
@@ -355,7 +355,7 @@ And (Students.Aktivitet = '" + Aktivitet.Replace("'", "''") + @"')
                     // A user can have several rows, so each requested field is reduced with Min()
                     // and grouped by StudieNr. That gives exactly one value per user, which is
                     // later found by UserName without regard to case.
-                    using (SqlCommand ADSQLCommand = new SqlCommand(@"
+                    using (SqlCommand DBFieldsCommand = new SqlCommand(@"
 Select StudieNr As UserName
 " + string.Join("", DBFields.Select(x => ", Min(" + x + ") As " + x + @"
 ").ToArray()) + @"
@@ -371,9 +371,9 @@ Order By Students.StudieNr
                     {
 
                         TempDataset2 = new DataSet();
-                        new SqlDataAdapter(ADSQLCommand).Fill(TempDataset2);
+                        new SqlDataAdapter(DBFieldsCommand).Fill(TempDataset2);
 
-                        DBFieldDataset = TempDataset2.Tables[0].AsEnumerable().ToList();
+                        DBFieldRows = TempDataset2.Tables[0].AsEnumerable().ToList();
                     }
                 }
 
@@ -628,8 +628,8 @@ Order By Students.StudieNr
                             // A new password is generated for each user, and only when the
                             // template contains <Password>. The first returned value is the one
                             // put into the text.
-                            NewPasswordsCache = await GeneratePassword(new List<string>() { UserName }, false);
-                            SMSCodeDummy = SMSCodeDummy.Replace("<Password>", NewPasswordsCache.First().Value);
+                            NewPasswords = await GeneratePassword(new List<string>() { UserName }, false);
+                            SMSCodeDummy = SMSCodeDummy.Replace("<Password>", NewPasswords.First().Value);
                         }
 
                         if (AfdelingInStr)
@@ -784,7 +784,7 @@ Order By Students.StudieNr
                         {
 
                             // Check if the columns have values, if they do then fill in this SMS's message
-                            DataRow TempRow = DBFieldDataset.Find(x => x["UserName"].ToString().Equals(UserName, StringComparison.OrdinalIgnoreCase));
+                            DataRow TempRow = DBFieldRows.Find(x => x["UserName"].ToString().Equals(UserName, StringComparison.OrdinalIgnoreCase));
 
 
                             foreach (string DBField in DBFields)
