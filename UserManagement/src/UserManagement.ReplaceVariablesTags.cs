@@ -33,9 +33,9 @@ namespace UserManagement
             Utilities.AD AD_WEB;
             AD_WEB = new Utilities.AD();
 
-            TimeSpan miliseconds;
-            miliseconds = DateTime.Now.TimeOfDay;
-            TimeSpan trimmedTimeNow = new TimeSpan(miliseconds.Hours, miliseconds.Minutes, miliseconds.Seconds);
+            TimeSpan timeOfDay;
+            timeOfDay = DateTime.Now.TimeOfDay;
+            TimeSpan trimmedTimeNow = new TimeSpan(timeOfDay.Hours, timeOfDay.Minutes, timeOfDay.Seconds);
 
             string ReplaceWithEmptyString = "";
             if (CSVExport)
@@ -107,8 +107,8 @@ namespace UserManagement
             int TableColumnsCounter = 0;
             int TableRows = 1;
             int TableColumns = 1;
-            int TableColumnWidtInPercent = 100;
-            int TableWidtInPercent = 100;
+            int TableColumnWidthInPercent = 100;
+            int TableWidthInPercent = 100;
             string TableStr="";
             string TableParams="";
 
@@ -122,18 +122,18 @@ namespace UserManagement
 
             bool FindTag(string FindString)
             {
-                bool i;
+                bool found;
                 if (HTMLCodeFind.Contains(FindString))
                 {
-                    i = true;
+                    found = true;
                     HTMLCodeFind = HTMLCodeFind.Replace(FindString, ReplaceWithEmptyString);
                 }
                 else
                 {
-                    i = false;
+                    found = false;
                 }
 
-                return i;
+                return found;
             }
 
 
@@ -338,8 +338,8 @@ And (Students.Aktivitet = '" + Aktivitet.Replace("'", "''") + @"')
                         HTMLCode = "<TableInStr>";
                     }
 
-                    TableColumnWidtInPercent = 100 / TableColumns;
-                    TableWidtInPercent = TableColumnWidtInPercent * TableColumns;
+                    TableColumnWidthInPercent = 100 / TableColumns;
+                    TableWidthInPercent = TableColumnWidthInPercent * TableColumns;
                 }
 
                 if (HTMLCode.Contains("<List Rows="))
@@ -400,7 +400,7 @@ And (Students.Aktivitet = '" + Aktivitet.Replace("'", "''") + @"')
                 {
                     return HTMLCodeFind;
                 }
-                List<DataRow> DBFieldDataset = new List<DataRow>();
+                List<DataRow> DBFieldRows = new List<DataRow>();
                 if (DBFieldsInStr)
                 {
                     using (SqlCommand SQLCmd = new SqlCommand(@"
@@ -423,7 +423,7 @@ Order By Students.StudieNr
                         DataSet AddFields = new DataSet();
                         SqlDataAdapter adap = new SqlDataAdapter(SQLCmd);
                         adap.Fill(AddFields);
-                        DBFieldDataset = AddFields.Tables[0].AsEnumerable().ToList();
+                        DBFieldRows = AddFields.Tables[0].AsEnumerable().ToList();
                     }
                 }
 
@@ -447,16 +447,16 @@ Order By Students.StudieNr
 
                         string getString(string FieldName, bool Replace)
                         {
-                            string i;
+                            string fieldValue;
                             string result;
                             if (Row[FieldName] != DBNull.Value)
                             {
-                                i = Row[FieldName].ToString();
+                                fieldValue = Row[FieldName].ToString();
                                 if (Replace)
                                 {
-                                    i = i.Replace("<", "&lt;").Replace(">", "&gt;");
+                                    fieldValue = fieldValue.Replace("<", "&lt;").Replace(">", "&gt;");
                                 }
-                                result = i;
+                                result = fieldValue;
                             }
                             else
                             {
@@ -518,11 +518,11 @@ Order By Students.StudieNr
                                 {
                                     if (TableColumnsCounter == 0)
                                     {
-                                        HTMLCodeDummy += "<tr><td style=\"width:" + TableColumnWidtInPercent.ToString() + "%;\">" + TableStr;
+                                        HTMLCodeDummy += "<tr><td style=\"width:" + TableColumnWidthInPercent.ToString() + "%;\">" + TableStr;
                                     }
                                     else
                                     {
-                                        HTMLCodeDummy += "<td style=\"width:" + TableColumnWidtInPercent.ToString() + "%;\">" + TableStr;
+                                        HTMLCodeDummy += "<td style=\"width:" + TableColumnWidthInPercent.ToString() + "%;\">" + TableStr;
                                     }
 
                                 }
@@ -783,9 +783,9 @@ Order By Students.StudieNr
                                     }
                                     if (PasswordOK && PasswordInStr)
                                     {
-                                        string GeneratedPassword1 = (await GeneratePassword(new List<string> { UserName }, false, null)).First().Value;
+                                        string GeneratedPassword = (await GeneratePassword(new List<string> { UserName }, false, null)).First().Value;
 
-                                        HTMLCodeDummy = HTMLCodeDummy.Replace("<Password>", !string.IsNullOrWhiteSpace(GeneratedPassword1) ? GeneratedPassword1 : ReplaceWithEmptyString);
+                                        HTMLCodeDummy = HTMLCodeDummy.Replace("<Password>", !string.IsNullOrWhiteSpace(GeneratedPassword) ? GeneratedPassword : ReplaceWithEmptyString);
                                     }
                                     else
                                     {
@@ -808,9 +808,9 @@ Order By Students.StudieNr
                                     {
                                         CurrentPwd = await GetDeCryptedPassword(UserName, true, LocalSQLDBConnection);
                                     }
-                                    catch (UMSException exceptionCode)
+                                    catch (UMSException ex)
                                     {
-                                        if (exceptionCode.ExceptionCode == UMSExceptionCode.UserPasswordHistoryNotFound)
+                                        if (ex.ExceptionCode == UMSExceptionCode.UserPasswordHistoryNotFound)
                                         {
                                             CurrentPwd = DefaultPwd;
                                         }
@@ -842,9 +842,9 @@ Order By Students.StudieNr
                                 {
                                     if (UserOldDomain != TempDataset.Tables[0].Rows[InnerCounter]["FQDNAddUser"].ToString())
                                     {
-                                        DomainAccount Domain = DomainAccounts.First(x => x.Domain == TempDataset.Tables[0].Rows[InnerCounter]["FQDNAddUser"].ToString());
+                                        DomainAccount domainAccount = DomainAccounts.First(x => x.Domain == TempDataset.Tables[0].Rows[InnerCounter]["FQDNAddUser"].ToString());
                                         Entry?.Dispose();
-                                        Entry = new DirectoryEntry("LDAP://" + Domain.Domain, Domain.Domain + "\\" + Domain.Username, Domain.Password);
+                                        Entry = new DirectoryEntry("LDAP://" + domainAccount.Domain, domainAccount.Domain + "\\" + domainAccount.Username, domainAccount.Password);
                                         UserOldDomain = TempDataset.Tables[0].Rows[InnerCounter]["FQDNAddUser"].ToString();
                                     }
                                 }
@@ -891,19 +891,19 @@ Order By Students.StudieNr
                                     UPN = "";
                                     if (User != null)
                                     {
-                                        string S3;
+                                        string UserPrincipalName;
 
                                         if (User.Properties["userPrincipalName"]?.Count > 0)
                                         {
-                                            S3 = User.Properties["userPrincipalName"][0].ToString().Replace("<", "&lt;").Replace(">", "&gt;");
-                                            UPN = S3;
+                                            UserPrincipalName = User.Properties["userPrincipalName"][0].ToString().Replace("<", "&lt;").Replace(">", "&gt;");
+                                            UPN = UserPrincipalName;
                                         }
                                         else
                                         {
-                                            S3 = null;
+                                            UserPrincipalName = null;
                                         }
-                                        if (!string.IsNullOrWhiteSpace(S3))
-                                            HTMLCodeDummy = HTMLCodeDummy.Replace("<UPN>", S3);
+                                        if (!string.IsNullOrWhiteSpace(UserPrincipalName))
+                                            HTMLCodeDummy = HTMLCodeDummy.Replace("<UPN>", UserPrincipalName);
                                     }
                                 }
                                 User = null;
@@ -936,12 +936,12 @@ Order By Students.StudieNr
 
                                 if (DBFieldsInStr)
                                 {
-                                    DataRow Row1 = DBFieldDataset.Find(x => x["UserName"].ToString() == UserName);
+                                    DataRow DBFieldRow = DBFieldRows.Find(x => x["UserName"].ToString() == UserName);
                                     foreach (string DBField in DBFields)
                                     {
-                                        if (Row1 != null)
+                                        if (DBFieldRow != null)
                                         {
-                                            string DBFieldValue = Row1[DBField] != DBNull.Value ? Row1[DBField].ToString() : "";
+                                            string DBFieldValue = DBFieldRow[DBField] != DBNull.Value ? DBFieldRow[DBField].ToString() : "";
 
                                             if (DBFieldValue != null)
                                             {
@@ -982,7 +982,7 @@ Order By Students.StudieNr
                                     {
                                         if (InnerCounter != (TempDataset.Tables[0].Rows.Count - 1))
                                         {
-                                            HTMLCodeDummy += "</table>" + PageBreakStr + "<table style=\"width:" + TableWidtInPercent.ToString() + "%;\" " + TableParams + " > ";
+                                            HTMLCodeDummy += "</table>" + PageBreakStr + "<table style=\"width:" + TableWidthInPercent.ToString() + "%;\" " + TableParams + " > ";
                                             HTMLCodeDummy = HTMLCodeDummy.Replace("<PageRowCount>", PageRowCount.ToString());
                                             PageRowCounter = 0;
                                             PageRowCount = 0;
@@ -1028,13 +1028,13 @@ Order By Students.StudieNr
                                 {
                                     while (TableColumnsCounter < TableColumns)
                                     {
-                                        HTMLCodeDummy += "<td style=\"width:" + TableColumnWidtInPercent.ToString() + "%;\">&nbsp;</td>";
+                                        HTMLCodeDummy += "<td style=\"width:" + TableColumnWidthInPercent.ToString() + "%;\">&nbsp;</td>";
                                         TableColumnsCounter++;
                                     }
                                     HTMLCodeDummy += "</tr>";
                                 }
                             }
-                            HTMLCodeDummy = "<table style=\"width:" + TableWidtInPercent.ToString() + "%;\" " + TableParams + "> " + HTMLCodeDummy + "</table>";
+                            HTMLCodeDummy = "<table style=\"width:" + TableWidthInPercent.ToString() + "%;\" " + TableParams + "> " + HTMLCodeDummy + "</table>";
                         }
                         TableRowsCounter = 0;
                         TableColumnsCounter = 0;

@@ -16,7 +16,7 @@ namespace UserManagement
 {
     public partial class UserManagement
     {
-        private static readonly object GetValueFromStudentsTableAsyncLock = new object();
+        private static readonly object GetValueFromStudentsTableLock = new object();
 
         /// <summary>
         /// Returns the language codes for which the merge list has content: "1" when HTMLCode is
@@ -63,13 +63,13 @@ namespace UserManagement
             var Email = "";
             // With no service account configured for the domain, an empty string is returned
             // without contacting the directory.
-            var result = UserManagement.DomainAccounts.FirstOrDefault(x => x.Domain.Equals(Domain, StringComparison.OrdinalIgnoreCase));
-            if (result == null)
+            var domainAccount = UserManagement.DomainAccounts.FirstOrDefault(x => x.Domain.Equals(Domain, StringComparison.OrdinalIgnoreCase));
+            if (domainAccount == null)
                 return Email;
 
             try
             {
-                using (var entry = new System.DirectoryServices.DirectoryEntry(@"LDAP://" + result.Domain, result.Domain + @"\" + result.Username, result.Password))
+                using (var entry = new System.DirectoryServices.DirectoryEntry(@"LDAP://" + domainAccount.Domain, domainAccount.Domain + @"\" + domainAccount.Username, domainAccount.Password))
                     Email = AD_WEB.GetPrimaryMailAdressNew(UserName, entry);
             }
             catch (UMS.UMSException)
@@ -95,7 +95,7 @@ namespace UserManagement
 
                 if (AD == null)
                 {
-                    if (!FromUser.Contains(@"@".ToString()))
+                    if (!FromUser.Contains("@"))
                     {
                         if (!Domain.StartsWith("@"))
                             FromUser = FromUser + "@" + Domain;
@@ -109,7 +109,7 @@ namespace UserManagement
                 {
                     // Only the part before "@" is the account name that the directory lookup
                     // expects.
-                    if (FromUser.Contains(@"@".ToString()))
+                    if (FromUser.Contains("@"))
                         FromUser = FromUser.Substring(0, FromUser.IndexOf("@"));
 
                     string ADMail = GetEMailFromAD(FromUser, Domain, AD);
@@ -117,7 +117,7 @@ namespace UserManagement
                     // builds the address from the account name and the domain.
                     if (ADMail != "")
                         FromUser = ADMail;
-                    if (!FromUser.Contains(@"@".ToString()))
+                    if (!FromUser.Contains("@"))
                     {
                         if (!Domain.StartsWith("@"))
                             FromUser = FromUser + "@" + Domain;
@@ -217,7 +217,7 @@ Import-PSSession $Session -AllowClobber -DisableNameChecking
 
                 foreach (DataRow Row in TempDataset.Tables[0].Rows)
                 {
-                    var oMetadataMedtData = new UMS.Metadata.Metadata()
+                    var MetadataItem = new UMS.Metadata.Metadata()
                     {
                         DBField = Row["DBField"].ToString(),
                         FoundInTable = (bool)Row["FoundInTable"],
@@ -232,7 +232,7 @@ Import-PSSession $Session -AllowClobber -DisableNameChecking
                         TemplateNumber = Row["TemplateNumber"] == DBNull.Value ? 0 : (int)Row["TemplateNumber"]
                     };
 
-                    Metadata.Add(oMetadataMedtData);
+                    Metadata.Add(MetadataItem);
                 }
                 return Metadata;
             }
@@ -287,7 +287,7 @@ Import-PSSession $Session -AllowClobber -DisableNameChecking
             ValuesFromTable result;
             // The lock serialises both the cache lookup and the fill, so two callers missing at
             // once cannot both query and add duplicate cache entries.
-            lock (GetValueFromStudentsTableAsyncLock)
+            lock (GetValueFromStudentsTableLock)
             {
                 result = valuesFromTable.FirstOrDefault(x => x.Column == Column
                                                                 && x.UserType == UserType
@@ -577,7 +577,7 @@ Or (Replace(InternalPhone, ' ', '') In ('" + MobileNumber + @"', '" + MobileNumb
             {
                 // We must use anonymous connection to get defaultnamingContext
                 System.DirectoryServices.DirectoryEntry RootDSE = new System.DirectoryServices.DirectoryEntry("LDAP://RootDSE", null, null, System.DirectoryServices.AuthenticationTypes.Anonymous);
-                string DomainInformation = (string)RootDSE.Properties["defaultNamingContext"].Value.ToString();
+                string DomainInformation = RootDSE.Properties["defaultNamingContext"].Value.ToString();
                 RootDSE.Close();
 
                 // We must use authentication connection to avoid security protection
