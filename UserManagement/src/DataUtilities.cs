@@ -44,10 +44,10 @@ namespace UMS.Data.Utilities
         private static Aes CreateAes(string Encryption, byte[] LoginSaltBytes)
         {
             var aes = Aes.Create();
-            using (var keyBytes = new Rfc2898DeriveBytes(Encryption, LoginSaltBytes))
+            using (var deriveBytes = new Rfc2898DeriveBytes(Encryption, LoginSaltBytes))
             {
-                aes.Key = keyBytes.GetBytes(32);
-                aes.IV = keyBytes.GetBytes(16);
+                aes.Key = deriveBytes.GetBytes(32);
+                aes.IV = deriveBytes.GetBytes(16);
             }
             return aes;
         }

@@ -12,7 +12,7 @@ using Utilities;
 namespace UserManagement
 {
     /// <summary>
-    /// Settings a caller sets before calling the jobs, and the helpers the other parts share.
+    /// Settings a caller sets before calling its methods, and the helpers the other partial files share.
     /// </summary>
     public partial class UserManagement
     {
